@@ -1,0 +1,17 @@
+using System.Configuration;
+
+namespace Obmetra.FrameWork7.ORM.Config
+{
+   public  class ConfigSetting:ConfigurationSection
+    {
+       [ConfigurationProperty("dbConfig",DefaultValue=null)]
+       public  DbConfigElementCollection DbConfigs
+       {
+           get {
+               return  (DbConfigElementCollection)this["dbConfig"];
+           
+           }
+       }
+
+    }
+}

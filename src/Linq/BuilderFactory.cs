@@ -1,0 +1,53 @@
+using Obmetra.FrameWork7.Services.ORM;
+
+namespace Obmetra.FrameWork7.ORM.Linq
+{
+    /// <summary>
+    /// 语句生成器工厂
+    /// </summary>
+    public static  class BuilderFactory
+    {
+        /// <summary>
+        /// 获取修改生成语句构造对象
+        /// </summary>
+        /// <param name="pinfo"></param>
+        /// <returns></returns>
+        public static IBuilder GetUpdateBuilder(ProviderInfo pinfo)
+        {
+             
+            
+            IBuilder builder= new UpdateBuilder(pinfo);
+
+            return builder;
+
+        }
+
+
+        /// <summary>
+        /// 根据以前设置的起始编号获取生成语句的构造对象，不再重置参数编号
+        /// </summary>
+        /// <param name="pinfo"></param>
+        /// <param name="startArgNo"></param>
+        /// <returns></returns>
+        public static IBuilder GetConditionBuilder(ProviderInfo pinfo, int startArgNo, string tablename = null)
+        {
+             
+             
+            IBuilder builder= new ConditionBuilder(pinfo, startArgNo, tablename);
+
+
+            return builder;
+        }
+
+
+        public static IBuilder GetOrderByBuilder(OrderByDirection direction, ProviderInfo pinfo, string tablename = null)
+        {
+             
+             
+            IBuilder builder = new OrderByBuilder(direction, pinfo, tablename);
+
+
+            return builder;
+        }
+    }
+}

@@ -1,0 +1,271 @@
+namespace Obmetra.FrameWork7.ORM.Linq
+{
+    using Obmetra.FrameWork7.Services.ORM;
+    using System;
+    using System.Collections.Generic;
+    using System.Linq;
+    using System.Linq.Expressions;
+    using System.Text;
+
+    /// <summary>
+    /// 实现类，实体框架比传统指针查询增加的扩展系统，本类是亮点。
+    /// </summary>
+    public class ConditionBuilder : ExpressionVisitor, IBuilder
+    {
+        /// <summary>
+        /// 条件连接类
+        /// </summary>
+        private Stack<string> _conditionParts = new Stack<string>();
+
+        /// <summary>
+        /// 开始参数号
+        /// </summary>
+        private int StartArgNo { get; set; }
+        private ComandInfo Cmdinfo;
+        private ProviderInfo Proinfo;
+        /// <summary>
+        /// 参数集合
+        /// </summary>
+        private Dictionary<string, object> Arguments { get; set; }
+        private string mTableName = string.Empty;
+        /// <summary>
+        /// 条件构造函数
+        /// </summary>
+        /// <param name="pinfo"></param>
+        /// <param name="startArgNo"></param>
+        public ConditionBuilder(ProviderInfo pinfo, int startArgNo, string tablename = null)
+        {
+            Arguments = new Dictionary<string, object>();
+            StartArgNo = startArgNo;
+            Proinfo = pinfo;
+            Cmdinfo = ProviderCommon.GetComandInfo(pinfo);
+            if (!string.IsNullOrWhiteSpace(tablename))
+            {
+                mTableName = tablename + ".";
+            }
+        }
+        #region IBuilder 成员
+        public BuildResult Build(Expression expression)
+        {
+            PartialEvaluator evaluator = new PartialEvaluator();
+            Expression evaluatedExp = evaluator.Eval(expression);
+
+            this.Visit(evaluatedExp);
+            var resultString = _conditionParts.Count > 0 ? _conditionParts.Pop() : null;
+            return new BuildResult { ResultString = resultString, Arguments = Arguments };
+        }
+        #endregion IBuilder 成员
+        #region 重载ORM类型的构造器方法
+        /// <summary>
+        /// 绑定查询
+        /// </summary>
+        /// <param name="b"></param>
+        /// <returns></returns>
+        protected override Expression VisitBinary(BinaryExpression b)
+        {
+            if (b == null)
+            {
+                return b;
+            }
+            var op = ExpressionTypeCast(b.NodeType);
+            Visit(b.Left); Visit(b.Right);
+
+            var right = _conditionParts.Pop();
+            var left = mTableName + _conditionParts.Pop();
+            //转换条件>=,Like这样
+            if (right == "null")
+            {
+                if (op == "=")
+                    op = "IS";
+                else if (op == "<>")
+                    op = "IS NOT";
+            }
+            string condition = String.Format("({0} {1} {2})", left, op, right);
+            _conditionParts.Push(condition);
+            return b;
+        }
+        /// <summary>
+        /// 实现表达式解析器
+        /// </summary>
+        /// <param name="node"></param>
+        /// <returns></returns>
+        protected override Expression VisitMember(MemberExpression node)
+        {
+            if (!node.ToString().StartsWith("value("))
+            {
+                _conditionParts.Push(DalCommon.GetFormatField(Cmdinfo, node.Member.Name));
+            }
+            else
+            {
+                object value = Expression.Lambda(node).Compile().DynamicInvoke();
+                if (value == null)
+                {
+                    _conditionParts.Push("null");
+                }
+                else
+                {
+                    string para = DalCommon.GetFormatPara(Cmdinfo, "p" + StartArgNo.ToString());
+                    StartArgNo++;
+                    Arguments.Add(para, value);
+                    _conditionParts.Push(para);
+                }
+            }
+            return node;
+        }
+        /// <summary>
+        /// 实现常量解析
+        /// </summary>
+        /// <param name="c"></param>
+        /// <returns></returns>
+        protected override Expression VisitConstant(ConstantExpression c)
+        {
+            if (c.Value == null)
+            {
+                _conditionParts.Push("null");
+            }
+            else
+            {
+                String para = DalCommon.GetFormatPara(Cmdinfo, "p" + StartArgNo.ToString());
+                StartArgNo++;
+                Arguments.Add(para, c.Value);
+                _conditionParts.Push(para);
+            }
+            return c;
+        }
+        /// <summary>
+        /// 实现数组解析
+        /// </summary>
+        /// <param name="node"></param>
+        /// <returns></returns>
+        protected override Expression VisitNewArray(NewArrayExpression node)
+        {
+            StringBuilder sb = new StringBuilder();
+
+            foreach (Expression expression in node.Expressions)
+            {
+                Visit(expression);
+                string str = _conditionParts.Pop();
+                sb.Append(str).Append(",");
+            }
+
+            string s = sb.ToString(0, sb.Length - 1);
+
+            _conditionParts.Push(s);
+
+            return node;
+        }
+        /// <summary>
+        /// 实现函数的调用
+        /// </summary>
+        /// <param name="mce"></param>
+        /// <returns></returns>
+        protected override Expression VisitMethodCall(MethodCallExpression mce)
+        {
+            Visit(mce.Arguments[0]);
+            Visit(mce.Arguments[1]);
+            string right = _conditionParts.Pop();
+            var left = mTableName + _conditionParts.Pop();
+            // 错误参数处理
+            IEnumerable<string> keyList = Arguments.Keys.Where(t => t == right);
+            foreach (var key in keyList) {
+                string errMsg = System.Convert.ToString(Arguments[key]);
+                if (string.IsNullOrWhiteSpace(errMsg)) {
+                    throw new System.ApplicationException("查询解析器错误：空字符串不能作为like、notlike、in、 between等函数的参数");
+                }
+            }
+            //转换
+            if (mce.Method.Name == "LeftLike")
+            {
+                _conditionParts.Push(String.Format("({0} LIKE '%'+{1})", left, right));
+            }
+            if (mce.Method.Name == "RightLike")
+            {
+                _conditionParts.Push(String.Format("({0} LIKE {1}+'%')", left, right));
+            }
+            if (mce.Method.Name == "Like")
+            {
+                _conditionParts.Push(String.Format("({0} LIKE '%'+{1}+'%')", left, right));
+            }
+            if (mce.Method.Name == "NotLike")
+            {
+                _conditionParts.Push(String.Format("({0} NOT LIKE '%'+{1}+'%')", left, right));
+            }
+            if (mce.Method.Name == "In")
+            {
+                _conditionParts.Push(String.Format("{0} IN ({1})", left, right));
+            }
+            if (mce.Method.Name == "NotIn")
+            {
+                _conditionParts.Push(String.Format("{0} NOT IN ({1})", left, right));
+            }
+            if (mce.Method.Name == "Between")
+            {
+                Visit(mce.Arguments[2]);
+                string start = _conditionParts.Pop();
+                _conditionParts.Push(String.Format("{0} BETWEEN {1} AND {2}"
+                    , left, right, start
+                ));
+            }
+            return mce;
+        }
+        /// <summary>
+        /// 实现一元运算
+        /// </summary>
+        /// <param name="u"></param>
+        /// <returns></returns>
+        protected override Expression VisitUnary(UnaryExpression u)
+        {
+            if (u == null)
+            {
+                return u;
+            }
+            Expression operand = Visit(u.Operand);
+            if (!ReferenceEquals(operand, u.Operand))
+            {
+                return Expression.MakeUnary(u.NodeType, operand, u.Type, u.Method);
+            }
+            return u;
+        }
+        #endregion 重载ORM类型的构造器方法
+       
+        #region 条件解析核心方法
+        private string ExpressionTypeCast(ExpressionType type)
+        {
+            switch (type)
+            {
+                case ExpressionType.And:
+                case ExpressionType.AndAlso:
+                    return " AND ";
+                case ExpressionType.Equal:
+                    return "=";
+                case ExpressionType.GreaterThan:
+                    return ">";
+                case ExpressionType.GreaterThanOrEqual:
+                    return ">=";
+                case ExpressionType.LessThan:
+                    return "<";
+                case ExpressionType.LessThanOrEqual:
+                    return "<=";
+                case ExpressionType.Or:
+                case ExpressionType.OrElse:
+                    return " OR ";
+                case ExpressionType.NotEqual:
+                    return "<>";
+                case ExpressionType.Add:
+                case ExpressionType.AddChecked:
+                    return "+";
+                case ExpressionType.Subtract:
+                case ExpressionType.SubtractChecked:
+                    return "-";
+                case ExpressionType.Multiply:
+                case ExpressionType.MultiplyChecked:
+                    return "*";
+                case ExpressionType.Divide:
+                    return "/";
+                default:
+                    return null;
+            }
+        }
+        #endregion 条件解析核心方法
+    }
+}

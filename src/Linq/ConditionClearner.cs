@@ -1,0 +1,9 @@
+namespace Obmetra.FrameWork7.ORM.Linq
+{
+    using System.Linq.Expressions;
+
+    internal class ConditionClearner
+    {
+    }
+
+}
