@@ -6,6 +6,7 @@ using System.Linq;
 using System.Text;
 using Obmetra.FrameWork7.Services.ORM;
 using DbParameter = System.Data.Common.DbParameter;
+using DbParameterCollection = Obmetra.FrameWork7.Services.ORM.DbParameterCollection;
 
 namespace Obmetra.FrameWork7.ORM
 {

@@ -5,7 +5,6 @@ using System.Data.Common;
 using System.Linq.Expressions;
 using Obmetra.FrameWork7.ORM.Linq;
 using System.Data;
-using Obmetra.FrameWork7.Services.Attributes;
 namespace Obmetra.FrameWork7.ORM
 {
     /// <summary>
@@ -356,6 +355,14 @@ namespace Obmetra.FrameWork7.ORM
         {
             CheckDb();
             using (DbCommand cmd = DalCommon.GetCountCommand(mEntityMap, mDb, (query as DalQuery<T>).QueryResult,false))
+            {
+                return Convert.ToInt32(cmd.ExecuteScalar());
+            }
+        }
+        public int Count(ILambdaQuery<T> query, bool nolock = false)
+        {
+            CheckDb();
+            using (DbCommand cmd = (query as LambdaQuery<T>).GetSelectCommand(mDb, nolock, 0, 0, true))
             {
                 return Convert.ToInt32(cmd.ExecuteScalar());
             }

@@ -265,5 +265,37 @@ namespace Obmetra.FrameWork7.ORM
             _DbKey = dbKey;
             return this;
         }
+
+        /// <summary>
+        /// 获得DalQuery对象，查询时由本对象的GetList和Count执行
+        /// </summary>
+        /// <returns></returns>
+        public IDalQuery<T> GetDalQuery()
+        {
+            return new DalQuery<T>(GetProviderInfo());
+        }
+
+        /// <summary>
+        /// 获得LambdaQuery对象，查询时由本对象的GetList和Count执行
+        /// </summary>
+        /// <returns></returns>
+        public ILambdaQuery<T> GetLambdaQuery()
+        {
+            return new LambdaQuery<T>(GetProviderInfo());
+        }
+
+        private ProviderInfo GetProviderInfo()
+        {
+            CheckDbKey();
+            using (IDbProvider dp = new DbProvider().Init(_DbKey) as IDbProvider)
+            {
+                return (dp as DbProvider).ProviderInfo;
+            }
+        }
+
+        public void Dispose()
+        {
+            _DbKey = null;
+        }
     }
 }

@@ -26,6 +26,11 @@ namespace Obmetra.FrameWork7.ORM
 				{
 					cmd.Parameters[index].Value = pm.Get(entity) ?? DBNull.Value;
 				}
+				index = pm.FieldType == FieldType.Version ? cmd.Parameters.IndexOf(GetFormatPara(ci, "NewVersionValue")) : -1;
+				if (index != -1)
+				{
+					cmd.Parameters[index].Value = (int)pm.Get(entity) + 1;
+				}
 			}
 
 		}
@@ -45,7 +50,7 @@ namespace Obmetra.FrameWork7.ORM
 			int c = 0;
 			foreach (PropertyMap pm in em.PropertyMap.Values)
 			{
-				if (pm.FieldType == FieldType.NoMappingDb)
+				if ((pm.FieldType == FieldType.NoMappingDb) || (pm.FieldType == FieldType.Id))
 					continue;
 
 				fieldpara = GetFormatPara(ci, pm.FieldName);
@@ -144,14 +149,17 @@ namespace Obmetra.FrameWork7.ORM
 			{
 				if ((pm.FieldType == FieldType.NoMappingDb) || (pm.FieldType == FieldType.Identity))
 					continue;
-				fieldpara = GetFormatPara(ci, pm.FieldName);
+				fieldpara = GetFormatPara(ci, pm.FieldType == FieldType.Version ? "NewVersionValue" : pm.FieldName);
 				if (pm.FieldType == FieldType.Encrypt)
 				{
 					fieldpara = string.Format(ci.EncryptSql, fieldpara);
 				}
 				sb.Append(c > 0 ? "," : "").Append(GetFormatField(ci, pm.FieldName)).Append("=").Append(fieldpara);
 
-				AddDbPara(entity, ci, cmd, pm);
+				if (pm.FieldType != FieldType.Version)
+				{
+					AddDbPara(entity, ci, cmd, pm);
+				}
 				c++;
 			}
 

@@ -12,6 +12,7 @@ using System.Linq.Expressions;
 using System.Data.Common;
 using Obmetra.FrameWork7.Services.ORM;
 using Obmetra.FrameWork7.ORM.Linq;
+using DbParameter = System.Data.Common.DbParameter;
 
 namespace Obmetra.FrameWork7.ORM
 {
@@ -55,7 +56,7 @@ namespace Obmetra.FrameWork7.ORM
 
         public void Update<TResult>(Expression<Func<T, TResult>> exp) where TResult : class
         {
-            IExpressionBuilder builder = BuilderFactory.GetUpdateBuilder(_proinfo);
+            IBuilder builder = BuilderFactory.GetUpdateBuilder(_proinfo);
             BuildResult result = builder.Build(exp);
             // Dictionary.Add throws on a duplicate key, so each update value can be gathered only
             // once per query.
@@ -67,16 +68,10 @@ namespace Obmetra.FrameWork7.ORM
 
         public void Where<TJoin>(Expression<Func<TJoin, bool>> exp, bool single = true, string tablename = null)
         {
-            // Only predicates whose body is a binary expression become SQL. Any other predicate
-            // leaves the query unchanged.
-            if (exp.Body is BinaryExpression)
+            // Predicates whose body is a binary expression or a call of a condition helper such as
+            // Like become SQL. Any other predicate leaves the query unchanged.
+            if (exp.Body is BinaryExpression || exp.Body is MethodCallExpression)
             {
-                // Successive conditions are ANDed, so condition A and then condition B give "A AND
-                // B".
-                if (!string.IsNullOrEmpty(_QueryResult.WhereSql))
-                {
-                    _QueryResult.WhereSql += " AND ";
-                }
                 BuildResult result = null;
                 if (single)
                 {
@@ -89,23 +84,38 @@ namespace Obmetra.FrameWork7.ORM
                 {
                     result = BuilderFactory.GetConditionBuilder(_proinfo, _QueryResult.Parameters.Count, tablename ?? mTableName).Build(exp);
                 }
-                _QueryResult.WhereSql += result.ResultString;
-                foreach (string p in result.Arguments.Keys)
-                {
-                    DbParameter param = _factory.CreateParameter();
-                    param.ParameterName = p;
-                    param.Value = result.Arguments[p];
-                    // The DbType comes from the runtime type of the value. A null argument value
-                    // throws at GetType().
-                    param.DbType = EntityMapCommon.GetDbType(param.Value.GetType());
-                    _QueryResult.Parameters.Add(param);
-                }
+                AddWhere(result);
             }
         }
 
+        /// <summary>
+        /// Adds a two-table condition, each column qualified by the alias of the table that its
+        /// lambda parameter stands for.
+        /// </summary>
         public void Where<T1, T2>(Expression<Func<T1, T2, bool>> exp, string tablename1, string tablename2)
         {
+            AddWhere(BuilderFactory.GetConditionBuilder(_proinfo, _QueryResult.Parameters.Count, tablename1, tablename2).Build(exp));
+        }
 
+        private void AddWhere(BuildResult result)
+        {
+            // Successive conditions are ANDed, so condition A and then condition B give "A AND
+            // B".
+            if (!string.IsNullOrEmpty(_QueryResult.WhereSql))
+            {
+                _QueryResult.WhereSql += " AND ";
+            }
+            _QueryResult.WhereSql += result.ResultString;
+            foreach (string p in result.Arguments.Keys)
+            {
+                DbParameter param = _factory.CreateParameter();
+                param.ParameterName = p;
+                param.Value = result.Arguments[p];
+                // The DbType comes from the runtime type of the value. A null argument value
+                // throws at GetType().
+                param.DbType = EntityMapCommon.GetDbType(param.Value.GetType());
+                _QueryResult.Parameters.Add(param);
+            }
         }
 
         public void OrderBy<TJoin>(Expression<Func<TJoin, object>> exp, OrderByDirection order, bool single = true, string tablename = null)
@@ -126,9 +136,17 @@ namespace Obmetra.FrameWork7.ORM
                 _QueryResult.OrderBySql += string.Format("{0}{1}", string.IsNullOrWhiteSpace(_QueryResult.OrderBySql) ? "" : ",", s);
         }
 
+        /// <summary>
+        /// Each assignment of the member-init adds its source column, qualified by tablename or
+        /// T's name, to the select list in the order written.
+        /// </summary>
         public void Select<TJoin>(Expression<Func<TJoin, T>> exp, string tablename = null)
         {
-
+            foreach (MemberAssignment assignment in ((MemberInitExpression)exp.Body).Bindings)
+            {
+                _QueryResult.SelectSql += (string.IsNullOrEmpty(_QueryResult.SelectSql) ? "" : ",") + (tablename ?? mTableName) + "."
+                    + DalCommon.GetFormatField(_cmdinfo, new SelectBuilder().GetPropertyName(assignment.Expression));
+            }
         }
     }
 }

@@ -1,11 +1,9 @@
 using System;
 using System.Collections.Generic;
 using System.Linq.Expressions;
-using Obmetra.FrameWork7.ORM.Linq.Expressions;
 using Obmetra.FrameWork7.ORM.Linq;
 using System.Text;
 using System.Data.Common;
-using Obmetra.FrameWork7.Services.Attributes;
 using Obmetra.FrameWork7.Services.ORM;
 using System.Data;
 
@@ -25,7 +23,7 @@ namespace Obmetra.FrameWork7.ORM
             mJoinSql.Add(typeof(T).Name,null);
             mProviderInfo = info;
         }
-        internal DbCommand GetSelectCommand(DbProvider dp, bool nolock=false, int rowCount = 0, int pageNumber = 0)
+        internal DbCommand GetSelectCommand(DbProvider dp, bool nolock=false, int rowCount = 0, int pageNumber = 0, bool count = false)
         {
             QueryResult qr = mQueryCommon.QueryResult;
             if(rowCount>0&&string.IsNullOrWhiteSpace(qr.OrderBySql))
@@ -53,7 +51,11 @@ namespace Obmetra.FrameWork7.ORM
             {
                 sb.Append("TOP ").Append(rowCount).Append(" ");
             }
-            if (string.IsNullOrWhiteSpace(qr.SelectSql))
+            if (count)
+            {
+                sb.Append("COUNT(1)");
+            }
+            else if (string.IsNullOrWhiteSpace(qr.SelectSql))
             {
                 string str;
                 int colIndex = 0;
@@ -94,7 +96,7 @@ namespace Obmetra.FrameWork7.ORM
                     sb.Append(") as temp where RowNo BETWEEN ").Append((pageNumber - 1) * rowCount + 1).Append(" AND ").Append(pageNumber * rowCount);
                 }
             }
-            else if (!string.IsNullOrWhiteSpace(qr.OrderBySql))
+            else if (!count && !string.IsNullOrWhiteSpace(qr.OrderBySql))
             {
                 sb.Append(" ORDER BY ").Append(qr.OrderBySql);
             }

@@ -7,7 +7,7 @@ namespace Obmetra.FrameWork7.ORM
     /// <summary>
     /// 数据库通用类，连接类，数据库执行类
     /// </summary>
-    internal class ProviderCommon
+    internal static class ProviderCommon
     {
         #region 连接定义
         /// <summary>
@@ -76,7 +76,7 @@ namespace Obmetra.FrameWork7.ORM
         /// </summary>
         /// <param name="pi"></param>
         /// <returns></returns>
-        public static DbProviderFactory GetDbProviderFactory(ProviderInfo pi)
+        public static DbProviderFactory GetDbProviderFactory(this ProviderInfo pi)
         {
             if (!mDbFactory.ContainsKey(pi))
             {
@@ -89,7 +89,7 @@ namespace Obmetra.FrameWork7.ORM
         /// </summary>
         /// <param name="pi"></param>
         /// <returns></returns>
-        public static ComandInfo GetComandInfo(ProviderInfo pi)
+        public static ComandInfo GetComandInfo(this ProviderInfo pi)
         {
             if (!mCommandInfo.ContainsKey(pi))
             {

@@ -1,10 +1,24 @@
+using System.Linq;
+using System.Linq.Expressions;
+using System.Reflection;
+
 namespace Obmetra.FrameWork7.ORM
 {
     /// <summary>
     /// 查询条件扩展方法
     /// </summary>
-    static class QueryExtensions
+    public static class QueryExtensions
     {
+        /// <summary>
+        /// 分页：pageSize为每页行数，pageNumber为从1开始的页码，须在排序之后调用
+        /// </summary>
+        public static IQueryable<T> Page<T>(this IQueryable<T> source, int pageSize, int pageNumber)
+        {
+            return source.Provider.CreateQuery<T>(Expression.Call(null,
+                ((MethodInfo)MethodBase.GetCurrentMethod()).MakeGenericMethod(typeof(T)),
+                source.Expression, Expression.Constant(pageSize), Expression.Constant(pageNumber)));
+        }
+
         /// <summary>
         /// 判断是否在某个字符串数组中
         /// </summary>

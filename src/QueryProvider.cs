@@ -157,7 +157,8 @@ namespace Obmetra.FrameWork7.ORM
                 sql.Append(" FROM ");
                 // FROM source: the join's SQL when a Join was parsed. Otherwise it is the mapped
                 // table of the entity type. After a Select with a Where, the table comes from the
-                // Where's ReturnType, because type is then the projected result type.
+                // Where's ReturnType, because type is then the projected result type; after a
+                // Select alone, from the entity that the Select reads.
                 if (_joinArgs == null)
                 {
                     if (_selectArgs == null)
@@ -174,7 +175,7 @@ namespace Obmetra.FrameWork7.ORM
                         }
                         else
                         {
-                            EntityMap map = EntityMapCommon.GetEntityMap(type);
+                            EntityMap map = EntityMapCommon.GetEntityMap(_selectArgs.Type);
                             sql.Append(map.TableName);
                         }
                     }
@@ -279,7 +280,7 @@ namespace Obmetra.FrameWork7.ORM
                         }
                         else
                         {
-                            EntityMap map = EntityMapCommon.GetEntityMap(type);
+                            EntityMap map = EntityMapCommon.GetEntityMap(_selectArgs.Type);
                             sql.Append(map.TableName);
                         }
                     }

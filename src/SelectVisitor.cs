@@ -66,6 +66,8 @@ namespace Obmetra.FrameWork7.ORM
         public override void Resolve(object sender, ExpressionArgs args)
         {
             _Args = args as SelectArgs;
+            // The entity that the Select reads, whose table GetSql writes after FROM.
+            _Args.Type = (args.Exp as MethodCallExpression).Method.GetGenericArguments()[0];
 
             // Arguments[1] of Select is the quoted selector lambda. VisitUnary strips the quote
             // and VisitLambda continues into the body.

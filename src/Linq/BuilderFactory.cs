@@ -29,11 +29,11 @@ namespace Obmetra.FrameWork7.ORM.Linq
         /// <param name="pinfo"></param>
         /// <param name="startArgNo"></param>
         /// <returns></returns>
-        public static IBuilder GetConditionBuilder(ProviderInfo pinfo, int startArgNo, string tablename = null)
+        public static IBuilder GetConditionBuilder(ProviderInfo pinfo, int startArgNo, params string[] tablenames)
         {
              
              
-            IBuilder builder= new ConditionBuilder(pinfo, startArgNo, tablename);
+            IBuilder builder= new ConditionBuilder(pinfo, startArgNo, tablenames);
 
 
             return builder;

@@ -27,26 +27,32 @@ namespace Obmetra.FrameWork7.ORM.Linq
         /// 参数集合
         /// </summary>
         private Dictionary<string, object> Arguments { get; set; }
-        private string mTableName = string.Empty;
+        /// <summary>
+        /// 表别名，依次对应Lambda表达式的各个参数
+        /// </summary>
+        private string[] mTableNames;
+        private IList<ParameterExpression> mParameters = new List<ParameterExpression>();
         /// <summary>
         /// 条件构造函数
         /// </summary>
         /// <param name="pinfo"></param>
         /// <param name="startArgNo"></param>
-        public ConditionBuilder(ProviderInfo pinfo, int startArgNo, string tablename = null)
+        /// <param name="tablenames"></param>
+        public ConditionBuilder(ProviderInfo pinfo, int startArgNo, params string[] tablenames)
         {
             Arguments = new Dictionary<string, object>();
             StartArgNo = startArgNo;
             Proinfo = pinfo;
             Cmdinfo = ProviderCommon.GetComandInfo(pinfo);
-            if (!string.IsNullOrWhiteSpace(tablename))
-            {
-                mTableName = tablename + ".";
-            }
+            mTableNames = tablenames;
         }
         #region IBuilder 成员
         public BuildResult Build(Expression expression)
         {
+            if (expression is LambdaExpression)
+            {
+                mParameters = ((LambdaExpression)expression).Parameters;
+            }
             PartialEvaluator evaluator = new PartialEvaluator();
             Expression evaluatedExp = evaluator.Eval(expression);
 
@@ -71,7 +77,7 @@ namespace Obmetra.FrameWork7.ORM.Linq
             Visit(b.Left); Visit(b.Right);
 
             var right = _conditionParts.Pop();
-            var left = mTableName + _conditionParts.Pop();
+            var left = _conditionParts.Pop();
             //转换条件>=,Like这样
             if (right == "null")
             {
@@ -93,7 +99,7 @@ namespace Obmetra.FrameWork7.ORM.Linq
         {
             if (!node.ToString().StartsWith("value("))
             {
-                _conditionParts.Push(DalCommon.GetFormatField(Cmdinfo, node.Member.Name));
+                _conditionParts.Push(GetTableName(node.Expression) + DalCommon.GetFormatField(Cmdinfo, node.Member.Name));
             }
             else
             {
@@ -164,7 +170,7 @@ namespace Obmetra.FrameWork7.ORM.Linq
             Visit(mce.Arguments[0]);
             Visit(mce.Arguments[1]);
             string right = _conditionParts.Pop();
-            var left = mTableName + _conditionParts.Pop();
+            var left = _conditionParts.Pop();
             // 错误参数处理
             IEnumerable<string> keyList = Arguments.Keys.Where(t => t == right);
             foreach (var key in keyList) {
@@ -229,6 +235,18 @@ namespace Obmetra.FrameWork7.ORM.Linq
         #endregion 重载ORM类型的构造器方法
        
         #region 条件解析核心方法
+        /// <summary>
+        /// 成员所属参数对应的表别名加点号，没有别名时为空
+        /// </summary>
+        private string GetTableName(Expression exp)
+        {
+            int index = mParameters.IndexOf(exp as ParameterExpression);
+            if (index < 0 || index >= mTableNames.Length || string.IsNullOrWhiteSpace(mTableNames[index]))
+            {
+                return string.Empty;
+            }
+            return mTableNames[index] + ".";
+        }
         private string ExpressionTypeCast(ExpressionType type)
         {
             switch (type)

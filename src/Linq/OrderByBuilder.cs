@@ -1,4 +1,3 @@
-using Obmetra.FrameWork7.Services.Attributes;
 using Obmetra.FrameWork7.Services.ORM;
 using System;
 using System.Linq.Expressions;

@@ -33,8 +33,8 @@ namespace Obmetra.FrameWork7.ORM.Linq
         {
             _Args = args as WhereArgs;
 
-            SimplifyExpressionVisitor s = new SimplifyExpressionVisitor();
-            Expression ep = s.Simplify((args.Exp as MethodCallExpression).Arguments[1] as Expression);
+            PartialEvaluator s = new PartialEvaluator();
+            Expression ep = s.Eval((args.Exp as MethodCallExpression).Arguments[1] as Expression);
 
             if (IsNullWhere(ep))
                 return;

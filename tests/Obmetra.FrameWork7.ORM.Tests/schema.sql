@@ -1,0 +1,13 @@
+DROP TABLE IF EXISTS Employees;
+DROP TABLE IF EXISTS Departments;
+DROP TABLE IF EXISTS Customers;
+CREATE TABLE Departments (Id INT IDENTITY(1,1) PRIMARY KEY, Name NVARCHAR(50) NOT NULL);
+CREATE TABLE Employees (Id INT IDENTITY(1,1) PRIMARY KEY, Name NVARCHAR(50) NULL, Age INT NOT NULL, DeptId INT NOT NULL, Salary DECIMAL(18,2) NOT NULL, Status INT NOT NULL, Version INT NOT NULL);
+CREATE TABLE Customers (Id INT IDENTITY(1,1) PRIMARY KEY, Name NVARCHAR(50) NOT NULL, Phone VARBINARY(8000) NULL);
+INSERT INTO Departments (Name) VALUES ('Sales');
+INSERT INTO Departments (Name) VALUES ('Dev');
+INSERT INTO Employees (Name, Age, DeptId, Salary, Status, Version) VALUES ('Ann', 30, 1, 1000.50, 1, 1);
+INSERT INTO Employees (Name, Age, DeptId, Salary, Status, Version) VALUES ('Bob', 40, 2, 2000, 1, 1);
+INSERT INTO Employees (Name, Age, DeptId, Salary, Status, Version) VALUES ('Cid', 25, 2, 1500, 2, 1);
+INSERT INTO Employees (Name, Age, DeptId, Salary, Status, Version) VALUES ('Dan', 50, 1, 3000, 1, 1);
+INSERT INTO Employees (Name, Age, DeptId, Salary, Status, Version) VALUES (NULL, 35, 2, 500, 1, 1);
