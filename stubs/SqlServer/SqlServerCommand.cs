@@ -70,6 +70,10 @@ namespace SqlServerStandIn
             {
                 RunProcedure(result);
             }
+            else if (mCreateProcedure.IsMatch(CommandText))
+            {
+                ExecuteNonQuery();
+            }
             else
             {
                 using (SqliteCommand cmd = Inner(Translate(CommandText)))
