@@ -19,7 +19,7 @@ namespace Obmetra.FrameWork7.ORM.Tests
 
         private static int[] Ids(params WhereField[] where)
         {
-            using (IDbProvider db = new DbProvider().Init("Db1"))
+            using (IDbProvider db = Open())
             {
                 return db.GetAdoQuery().QueryData(Arg(where)).Data.Rows.Cast<DataRow>().Select(r => (int)r["Id"]).ToArray();
             }
@@ -50,7 +50,7 @@ namespace Obmetra.FrameWork7.ORM.Tests
         [Fact]
         public void QueryDataChoosesColumnsSortsAndPages()
         {
-            using (IDbProvider db = new DbProvider().Init("Db1"))
+            using (IDbProvider db = Open())
             {
                 AdoQueryArg arg = new AdoQueryArg { EntityTypeName = typeof(Employee).AssemblyQualifiedName, PageSize = 2, PageIndex = 1 };
                 arg.WhereFields.Add(Where("Age", WhereType.GreaterThan, 20));
@@ -72,7 +72,7 @@ namespace Obmetra.FrameWork7.ORM.Tests
         [Fact]
         public void QueryDataArgumentErrors()
         {
-            using (IDbProvider db = new DbProvider().Init("Db1"))
+            using (IDbProvider db = Open())
             {
                 IAdoQuery ado = db.GetAdoQuery();
                 Assert.Throws<ArgumentException>(() => ado.QueryData(Arg(Where("Missing", WhereType.Equal, 1))));
@@ -95,7 +95,7 @@ namespace Obmetra.FrameWork7.ORM.Tests
                 new DbParameter { Name = "@dept", Value = 2, DbType = DbType.Int32 },
                 new DbParameter { Name = "@total", Direction = ParameterDirection.Output, DbType = DbType.Int32 }
             };
-            using (IDbProvider db = new DbProvider().Init("Db1"))
+            using (IDbProvider db = Open())
             {
                 DataSet data = (DataSet)db.GetAdoQuery().ExcuteProc("DeptStaff", parameters);
                 Assert.Equal(2, data.Tables.Count);
@@ -108,7 +108,7 @@ namespace Obmetra.FrameWork7.ORM.Tests
         [Fact]
         public void EncryptedColumnsStoreCiphertextAndReadPlainText()
         {
-            using (IDbProvider db = new DbProvider().Init("Db1"))
+            using (IDbProvider db = Open())
             {
                 IDal<Customer> dal = db.GetDal<Customer>();
                 Customer ann = new Customer { Name = "Ann", Phone = "555-0100" };

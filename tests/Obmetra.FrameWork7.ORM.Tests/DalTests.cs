@@ -8,11 +8,6 @@ namespace Obmetra.FrameWork7.ORM.Tests
 {
     public class DalTests : DbTest
     {
-        private static IDbProvider Open()
-        {
-            return new DbProvider().Init("Db1");
-        }
-
         private static Employee NewEmployee(string name)
         {
             return new Employee { Name = name, Age = 20, DeptId = 1, Salary = 10m, Status = Status.Active, Version = 1 };

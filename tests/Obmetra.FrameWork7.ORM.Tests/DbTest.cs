@@ -107,6 +107,11 @@ namespace Obmetra.FrameWork7.ORM.Tests
             Execute(File.ReadAllText(Path.Combine(AppContext.BaseDirectory, "schema.sql")));
         }
 
+        protected static IDbProvider Open()
+        {
+            return new DbProvider().Init("Db1");
+        }
+
         protected static object Execute(string sql)
         {
             using (DbConnection conn = DbProviderFactories.GetFactory("System.Data.SqlClient").CreateConnection())

@@ -9,7 +9,7 @@ namespace Obmetra.FrameWork7.ORM.Tests
         [Fact]
         public void WhereTakesValuesConditionsAndNull()
         {
-            using (IDbProvider db = new DbProvider().Init("Db1"))
+            using (IDbProvider db = Open())
             {
                 int n = 34;
                 Assert.Equal(new[] { 2, 4 }, db.GetQuery<Employee>().Where(x => x.Age > n + 1).ToList().Select(x => x.Id));
@@ -22,7 +22,7 @@ namespace Obmetra.FrameWork7.ORM.Tests
         [Fact]
         public void WhereTurnsStringCallsIntoLike()
         {
-            using (IDbProvider db = new DbProvider().Init("Db1"))
+            using (IDbProvider db = Open())
             {
                 string prefix = "B";
                 Assert.Equal(new[] { 2 }, db.GetQuery<Employee>().Where(x => x.Name.StartsWith(prefix)).ToList().Select(x => x.Id));
@@ -34,7 +34,7 @@ namespace Obmetra.FrameWork7.ORM.Tests
         [Fact]
         public void OrderByThenBy()
         {
-            using (IDbProvider db = new DbProvider().Init("Db1"))
+            using (IDbProvider db = Open())
             {
                 Assert.Equal(new[] { 4, 1, 2, 5, 3 }, db.GetQuery<Employee>().OrderBy(x => x.DeptId).ThenByDescending(x => x.Age).ToList().Select(x => x.Id));
                 Assert.Equal(new[] { 5, 3, 2, 1, 4 }, db.GetQuery<Employee>().OrderByDescending(x => x.DeptId).ThenBy(x => x.Salary).ToList().Select(x => x.Id));
@@ -44,7 +44,7 @@ namespace Obmetra.FrameWork7.ORM.Tests
         [Fact]
         public void TakeAndPage()
         {
-            using (IDbProvider db = new DbProvider().Init("Db1"))
+            using (IDbProvider db = Open())
             {
                 Assert.Equal(new[] { 3, 1 }, db.GetQuery<Employee>().OrderBy(x => x.Age).Take(2).ToList().Select(x => x.Id));
                 Assert.Equal(new[] { 5, 2 }, db.GetQuery<Employee>().OrderBy(x => x.Age).Page(2, 2).ToList().Select(x => x.Id));
@@ -54,7 +54,7 @@ namespace Obmetra.FrameWork7.ORM.Tests
         [Fact]
         public void SelectIntoANamedClass()
         {
-            using (IDbProvider db = new DbProvider().Init("Db1"))
+            using (IDbProvider db = Open())
             {
                 Assert.Equal(new[] { "Ann", "Bob", "Cid", "Dan", null }, db.GetQuery<Employee>().Select(x => new EmployeeName { Name = x.Name }).ToList().Select(x => x.Name));
                 Assert.Equal(new[] { "Bob", "Dan" }, db.GetQuery<Employee>().Where(x => x.Age >= 40).Select(x => new EmployeeName { Name = x.Name }).ToList().Select(x => x.Name));
@@ -64,7 +64,7 @@ namespace Obmetra.FrameWork7.ORM.Tests
         [Fact]
         public void JoinSelectsTheOuterRows()
         {
-            using (IDbProvider db = new DbProvider().Init("Db1"))
+            using (IDbProvider db = Open())
             {
                 var all = from e in db.GetQuery<Employee>()
                           join d in db.GetQuery<Department>() on e.DeptId equals d.Id

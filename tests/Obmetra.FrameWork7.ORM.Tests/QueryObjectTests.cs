@@ -11,7 +11,7 @@ namespace Obmetra.FrameWork7.ORM.Tests
         [Fact]
         public void DalQueryOrdersPagesAndCounts()
         {
-            using (IDbProvider db = new DbProvider().Init("Db1"))
+            using (IDbProvider db = Open())
             {
                 IDal<Employee> dal = db.GetDal<Employee>();
                 IDalQuery<Employee> query = dal.GetDalQuery().Where(x => x.Age > 20).OrderByAsc(x => x.Age);
@@ -26,7 +26,7 @@ namespace Obmetra.FrameWork7.ORM.Tests
         [Fact]
         public void DalQueryPagingArgumentErrors()
         {
-            using (IDbProvider db = new DbProvider().Init("Db1"))
+            using (IDbProvider db = Open())
             {
                 IDal<Employee> dal = db.GetDal<Employee>();
                 Assert.Throws<ArgumentException>(() => dal.GetList(dal.GetDalQuery().Where(x => x.Age > 20), false, 2));
@@ -37,7 +37,7 @@ namespace Obmetra.FrameWork7.ORM.Tests
         [Fact]
         public void LambdaQueryWhereOrderPagesAndCounts()
         {
-            using (IDbProvider db = new DbProvider().Init("Db1"))
+            using (IDbProvider db = Open())
             {
                 IDal<Employee> dal = db.GetDal<Employee>();
                 ILambdaQuery<Employee> query = dal.GetLambdaQuery().Where(x => x.Age > 20 && x.Salary < 2500m).OrderByAsc(x => x.Age);
@@ -52,7 +52,7 @@ namespace Obmetra.FrameWork7.ORM.Tests
         [Fact]
         public void InnerJoinSelectsAndFiltersTheJoinedTable()
         {
-            using (IDbProvider db = new DbProvider().Init("Db1"))
+            using (IDbProvider db = Open())
             {
                 IDal<EmployeeView> dal = db.GetDal<EmployeeView>();
                 ILambdaQuery<EmployeeView> query = dal.GetLambdaQuery();
@@ -71,7 +71,7 @@ namespace Obmetra.FrameWork7.ORM.Tests
         [Fact]
         public void LeftJoinJoinsFurtherOnConditionsWithAnd()
         {
-            using (IDbProvider db = new DbProvider().Init("Db1"))
+            using (IDbProvider db = Open())
             {
                 IDal<EmployeeView> dal = db.GetDal<EmployeeView>();
                 ILambdaQuery<EmployeeView> query = dal.GetLambdaQuery();
@@ -90,7 +90,7 @@ namespace Obmetra.FrameWork7.ORM.Tests
         [Fact]
         public void RightJoinKeepsTheJoinedRows()
         {
-            using (IDbProvider db = new DbProvider().Init("Db1"))
+            using (IDbProvider db = Open())
             {
                 db.GetDal<Department>().Add(new Department { Name = "Ops" });
                 IDal<EmployeeView> dal = db.GetDal<EmployeeView>();
@@ -111,7 +111,7 @@ namespace Obmetra.FrameWork7.ORM.Tests
         [Fact]
         public void LambdaQueryToStringGivesItsFourForms()
         {
-            using (IDbProvider db = new DbProvider().Init("Db1"))
+            using (IDbProvider db = Open())
             {
                 ILambdaQuery<Department> query = db.GetDal<Department>().GetLambdaQuery().Where(x => x.Id > 1).OrderByAsc(x => x.Name);
                 string select = "SELECT [Id],[Name],ROW FROM Departments{0} AS Department\r WHERE (Department.[Id] > @p0)";
