@@ -19,8 +19,8 @@ using Obmetra.FrameWork7.ORM.Linq;
 namespace Obmetra.FrameWork7.ORM
 {
     /// <summary>
-    /// One instance holds the state of a single query. No field is ever reset, so a second query on
-    /// the same provider starts from the first one's ordering, paging and filter.
+    /// One instance holds the state of a single query. A chain that starts from the root query gets
+    /// an instance of its own, so it starts from empty state.
     /// </summary>
     public class QueryProvider : IQueryProvider
     {
@@ -351,6 +351,13 @@ namespace Obmetra.FrameWork7.ORM
         /// <returns></returns>
         public IQueryable<TElement> CreateQuery<TElement>(Expression expression)
         {
+            // An operator applied to the root query itself starts a new chain on a provider of its
+            // own, so no state of an earlier chain reaches it.
+            if (expression is MethodCallExpression call && call.Arguments[0] is ConstantExpression source
+                && (source.Value as IQueryable)?.Provider == this)
+            {
+                return new QueryProvider { DbProvider = DbProvider }.CreateQuery<TElement>(expression);
+            }
             // Registers table types with Context: every generic argument when the element type is
             // generic, or the type itself when it is a class. Value types register nothing.
             Type t = typeof(TElement);
@@ -375,7 +382,7 @@ namespace Obmetra.FrameWork7.ORM
                 var me = (expression as MethodCallExpression);
                 var methodName = me.Method.Name;
 
-                // Where, OrderBy, OrderByDescending, Take and Page replace earlier state. ThenBy,
+                // OrderBy, OrderByDescending, Take and Page replace earlier state. Where, ThenBy,
                 // ThenByDescending, Select and Join add to it. Operators not listed change nothing
                 // in the SQL.
                 switch (methodName)
@@ -594,9 +601,16 @@ namespace Obmetra.FrameWork7.ORM
         private void WhereSentence(MethodCallExpression expression)
         {
             WhereVisitor visitor = new WhereVisitor();
-            // A new WhereArgs on every call, so only the last Where's condition and parameters
-            // reach the SQL.
-            _whereArgs = new WhereArgs(expression);
+            // Later Where calls reuse the same args, so the visitor ANDs their conditions and
+            // numbers their parameters on from the earlier ones.
+            if (_whereArgs == null)
+            {
+                _whereArgs = new WhereArgs(expression);
+            }
+            else
+            {
+                _whereArgs.Exp = expression;
+            }
             visitor.Resolve(this, _whereArgs);
         }
         #endregion

@@ -32,6 +32,8 @@ namespace Obmetra.FrameWork7.ORM.Linq
         public override void Resolve(object sender, ExpressionArgs args)
         {
             _Args = args as WhereArgs;
+            // A later Where numbers its parameters on from those of the earlier ones.
+            _Index = _Args.Arguments.Count;
 
             PartialEvaluator s = new PartialEvaluator();
             Expression ep = s.Eval((args.Exp as MethodCallExpression).Arguments[1] as Expression);
@@ -40,7 +42,10 @@ namespace Obmetra.FrameWork7.ORM.Linq
                 return;
 
             Visit(ep);
-            _Args.Sql = this._Out.ToString();
+            // Successive Where calls give "A And B"; a real condition takes the place of an earlier TRUE.
+            _Args.Sql = string.IsNullOrEmpty(_Args.Sql) ? this._Out.ToString() : _Args.Sql + " And " + this._Out;
+            if (_Args.NullWhereValue == true)
+                _Args.NullWhereValue = null;
 
         }
 
@@ -56,8 +61,11 @@ namespace Obmetra.FrameWork7.ORM.Linq
                 && ((exp as UnaryExpression).Operand as LambdaExpression).Body.NodeType == ExpressionType.Constant
                 && ((exp as UnaryExpression).Operand as LambdaExpression).Body.Type.Equals(typeof(bool))))
             {
-                _Args.NullWhereValue = (bool?)(((exp as UnaryExpression).Operand as LambdaExpression).Body
+                bool value = (bool)(((exp as UnaryExpression).Operand as LambdaExpression).Body
                     as ConstantExpression).Value;
+                // ANDed to earlier Where calls: an earlier FALSE stays, and TRUE keeps an earlier condition.
+                if (_Args.NullWhereValue != false && !(value && !string.IsNullOrEmpty(_Args.Sql)))
+                    _Args.NullWhereValue = value;
                 return true;
             }
 

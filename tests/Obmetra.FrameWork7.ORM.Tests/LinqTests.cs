@@ -32,6 +32,18 @@ namespace Obmetra.FrameWork7.ORM.Tests
         }
 
         [Fact]
+        public void WhereCallsCombineAndEachChainStartsAfresh()
+        {
+            using (IDbProvider db = Open())
+            {
+                IQuery<Employee> all = db.GetQuery<Employee>();
+                Assert.Equal(new[] { 2, 5 }, all.Where(x => x.DeptId == 2).Where(x => x.Age > 30).Where(x => true).ToList().Select(x => x.Id));
+                Assert.Equal(new[] { 5, 4 }, all.OrderByDescending(x => x.Id).Take(2).ToList().Select(x => x.Id));
+                Assert.Equal(new[] { 1, 4 }, all.Where(x => x.DeptId == 1).ToList().Select(x => x.Id));
+            }
+        }
+
+        [Fact]
         public void OrderByThenBy()
         {
             using (IDbProvider db = Open())
