@@ -5,6 +5,7 @@
  * TableName and the PropertyMap values to write qualified column lists and FROM clauses, and to
  * copy row values onto entity properties.
  */
+using System;
 using System.Collections.Generic;
 using System.Reflection.Emit;
 using Obmetra.FrameWork7.Services.ORM;
@@ -25,7 +26,7 @@ namespace Obmetra.FrameWork7.ORM
         {
             // The map starts empty and callers fill it after construction. The private setter
             // keeps this same dictionary instance for the object's whole life.
-            PropertyMap = new Dictionary<string, PropertyMap>();
+            PropertyMap = new Dictionary<string, PropertyMap>(StringComparer.OrdinalIgnoreCase);
             // The type name is fixed here. Only the table, column names and flags can be changed
             // later.
             TypeFullName = typeName;

@@ -1,5 +1,6 @@
 using Obmetra.FrameWork7.Services.ORM;
 using System;
+using System.Collections;
 using System.Linq.Expressions;
 
 namespace Obmetra.FrameWork7.ORM
@@ -21,10 +22,12 @@ namespace Obmetra.FrameWork7.ORM
         public string TableName{get;set;}
 
         private string mNoLockSql = string.Empty;
-        public JoinQuery(ILambdaQuery<T> from, ProviderInfo info, bool nolock)
+        public JoinQuery(ILambdaQuery<T> from, ProviderInfo info, bool nolock, ArrayList parameters)
         {
             mFrom = from;
             mQueryCommon = new DalQueryCommon<TJion>(info);
+            // On的参数加入主查询的参数集合，随主查询的命令一起提交，编号也接续主查询的其它条件
+            mQueryCommon.QueryResult.Parameters = parameters;
             if (nolock)
             {
                 ComandInfo ci = ProviderCommon.GetComandInfo(info);

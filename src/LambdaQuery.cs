@@ -255,7 +255,7 @@ namespace Obmetra.FrameWork7.ORM
             {
                 throw new ArgumentException("指定的对象别名已经存在", "tablename");
             }
-            JoinQuery<T, TJoin> temp = new JoinQuery<T, TJoin>(this, mProviderInfo, nolock);
+            JoinQuery<T, TJoin> temp = new JoinQuery<T, TJoin>(this, mProviderInfo, nolock, mQueryCommon.QueryResult.Parameters);
             temp.TableName = tablename;
             temp.Operate = operate;
             mJoinQuery.Add(tablename, temp);

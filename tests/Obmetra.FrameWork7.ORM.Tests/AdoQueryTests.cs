@@ -39,7 +39,7 @@ namespace Obmetra.FrameWork7.ORM.Tests
             Assert.Equal(new[] { 1, 3 }, Ids(Where("Age", WhereType.LessThanOrEqual, 30)));
             Assert.Equal(new[] { 4 }, Ids(Where("Age", WhereType.GreaterThan, 40)));
             Assert.Equal(new[] { 2, 4 }, Ids(Where("Age", WhereType.GreaterThanOrEqual, 40)));
-            Assert.Equal(new[] { 2 }, Ids(Where("Name", WhereType.StartWith, "B")));
+            Assert.Equal(new[] { 2 }, Ids(Where("name", WhereType.StartWith, "B")));
             Assert.Equal(new[] { 3 }, Ids(Where("Name", WhereType.EndWith, "id")));
             Assert.Equal(new[] { 1, 4 }, Ids(Where("Name", WhereType.Contains, "n")));
             Assert.Equal(new[] { 1, 3 }, Ids(Where("Name", WhereType.In, "'Ann', 'Cid'")));

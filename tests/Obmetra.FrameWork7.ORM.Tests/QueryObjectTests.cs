@@ -75,15 +75,15 @@ namespace Obmetra.FrameWork7.ORM.Tests
             {
                 IDal<EmployeeView> dal = db.GetDal<EmployeeView>();
                 ILambdaQuery<EmployeeView> query = dal.GetLambdaQuery();
-                query.LeftJoin<Department>().On<EmployeeView>((d, e) => d.Id == e.DeptId, "EmployeeView").On((e, d) => e.Id > d.Id);
+                query.LeftJoin<Department>().On<EmployeeView>((d, e) => d.Id == e.DeptId, "EmployeeView").On((e, d) => e.Id > d.Id && d.Name == "Dev");
                 query.Select(x => new EmployeeView { Id = x.Id, Name = x.Name, DeptId = x.DeptId })
                     .Select<Department>(d => new EmployeeView { DeptName = d.Name })
                     .Where(x => x.Id < 5)
                     .OrderByAsc<Department>(d => d.Name)
                     .OrderByAsc(x => x.Id);
-                IList<EmployeeView> rows = dal.GetList(query, false, 3);
-                Assert.Equal(new[] { 1, 2, 3 }, rows.Select(x => x.Id));
-                Assert.Equal(new[] { null, null, "Dev" }, rows.Select(x => x.DeptName));
+                IList<EmployeeView> rows = dal.GetList(query, false, 4);
+                Assert.Equal(new[] { 1, 2, 4, 3 }, rows.Select(x => x.Id));
+                Assert.Equal(new[] { null, null, null, "Dev" }, rows.Select(x => x.DeptName));
             }
         }
 
