@@ -356,7 +356,9 @@ namespace Obmetra.FrameWork7.ORM
             CheckDb();
             using (DbCommand cmd = DalCommon.GetCountCommand(mEntityMap, mDb, (query as DalQuery<T>).QueryResult,false))
             {
-                return Convert.ToInt32(cmd.ExecuteScalar());
+                int count = Convert.ToInt32(cmd.ExecuteScalar());
+                cmd.Parameters.Clear();
+                return count;
             }
         }
         public int Count(ILambdaQuery<T> query, bool nolock = false)
@@ -364,7 +366,9 @@ namespace Obmetra.FrameWork7.ORM
             CheckDb();
             using (DbCommand cmd = (query as LambdaQuery<T>).GetSelectCommand(mDb, nolock, 0, 0, true))
             {
-                return Convert.ToInt32(cmd.ExecuteScalar());
+                int count = Convert.ToInt32(cmd.ExecuteScalar());
+                cmd.Parameters.Clear();
+                return count;
             }
         }
         #endregion
@@ -517,6 +521,7 @@ namespace Obmetra.FrameWork7.ORM
                     }
 
                 }
+                cmd.Parameters.Clear();
                 return result;
             }
         }

@@ -6,7 +6,8 @@
  * typed by its column's declared type, as SQL Server's client does. It keeps procedures: CREATE
  * PROCEDURE name AS body stores the body in the file's StoredProcedures table, and a command of
  * CommandType.StoredProcedure runs it statement by statement, where SET @name = expression gives
- * that parameter its value.
+ * that parameter its value. As SQL Server's client does, it refuses to run with a parameter that
+ * another command's collection still holds.
  */
 using System;
 using System.Data;
@@ -151,6 +152,14 @@ namespace SqlServerStandIn
             SqliteCommand cmd = new SqliteCommand(sql, Connection, Transaction);
             foreach (SqliteParameter p in Parameters)
             {
+                if (p is SqlServerParameter sp)
+                {
+                    if (sp.Owner != null && sp.Owner != this && sp.Owner.Parameters.Contains(sp))
+                    {
+                        throw new ArgumentException("The SqlParameter is already contained by another SqlParameterCollection.");
+                    }
+                    sp.Owner = this;
+                }
                 cmd.Parameters.AddWithValue(p.ParameterName, p.Value ?? DBNull.Value);
             }
             return cmd;

@@ -46,6 +46,11 @@ namespace SqlServerStandIn
     {
         private ParameterDirection mDirection = ParameterDirection.Input;
 
+        /// <summary>
+        /// The command that last ran with this parameter.
+        /// </summary>
+        internal SqlServerCommand Owner { get; set; }
+
         public override ParameterDirection Direction
         {
             get { return mDirection; }
