@@ -56,7 +56,7 @@ namespace Obmetra.FrameWork7.ORM
 					{
 						sql.Append(") as temp where RowNo BETWEEN ")
 							.Append((queryArg.PageIndex - 1) * queryArg.PageSize + 1).Append(" AND ")
-							.Append(queryArg.PageIndex * queryArg.PageSize);
+							.Append(queryArg.PageIndex * queryArg.PageSize).Append(" ORDER BY RowNo");
 					}
 				}
 				else if (!string.IsNullOrWhiteSpace(sortStr))
@@ -93,7 +93,7 @@ namespace Obmetra.FrameWork7.ORM
 		public object ExcuteProc(string name, DbParameterCollection collection = null)
 		{
 			var factory = mDb.ProviderInfo.GetDbProviderFactory();
-			var cmd = DalCommon.CreateCommand(mDb);
+			using var cmd = DalCommon.CreateCommand(mDb);
 			cmd.CommandText = name;
 			cmd.CommandType = CommandType.StoredProcedure;
 			cmd.Parameters.Clear();
@@ -117,13 +117,13 @@ namespace Obmetra.FrameWork7.ORM
 					cmd.Parameters.Add(p);
 				}
 			}
-			var adapter = factory.CreateDataAdapter();
+			using var adapter = factory.CreateDataAdapter();
 			adapter.SelectCommand = cmd;
 			DataSet ds = new DataSet();
 			adapter.Fill(ds);
 			foreach (DbParameter p in cmd.Parameters)
 			{
-				if (p.Direction == ParameterDirection.Output)
+				if (p.Direction == ParameterDirection.Output || p.Direction == ParameterDirection.InputOutput)
 				{
 					collection[p.ParameterName].Value = p.Value;
 				}
@@ -141,7 +141,7 @@ namespace Obmetra.FrameWork7.ORM
 
 		private void GetWhere(AdoQueryArg queryArg, EntityMap em, StringBuilder sql, ComandInfo ci, DbProviderFactory factory, DbCommand cmd)
 		{
-			sql.Append(" WHERE ");
+			sql.Append(queryArg.WhereFields.Count > 0 ? " WHERE " : "");
 			for (var i = 0; i < queryArg.WhereFields.Count; i++)
 			{
 				WhereField wf = queryArg.WhereFields[i];

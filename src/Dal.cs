@@ -104,6 +104,10 @@ namespace Obmetra.FrameWork7.ORM
             {
                 pm = mEntityMap.PropertyMap[mEntityMap.AutoIdField];
             }
+            if (entitylist.Count == 0)
+            {
+                return;
+            }
 
             try
             {
@@ -263,6 +267,10 @@ namespace Obmetra.FrameWork7.ORM
         {
             CheckDb();
             int result = 0;
+            if (entitylist.Count == 0)
+            {
+                return result;
+            }
             try
             {
                 mDb.Begin();
@@ -346,7 +354,7 @@ namespace Obmetra.FrameWork7.ORM
         public int Count(Expression<Func<T, bool>> exp, bool nolock = false)
         {
             CheckDb();
-            using (DbCommand cmd = DalCommon.GetCountCommand(mEntityMap, mDb, GetQuery(exp),false))
+            using (DbCommand cmd = DalCommon.GetCountCommand(mEntityMap, mDb, GetQuery(exp),nolock))
             {
                 return Convert.ToInt32(cmd.ExecuteScalar());
             }
@@ -354,7 +362,7 @@ namespace Obmetra.FrameWork7.ORM
         public int Count(IDalQuery<T> query, bool nolock = false)
         {
             CheckDb();
-            using (DbCommand cmd = DalCommon.GetCountCommand(mEntityMap, mDb, (query as DalQuery<T>).QueryResult,false))
+            using (DbCommand cmd = DalCommon.GetCountCommand(mEntityMap, mDb, (query as DalQuery<T>).QueryResult,nolock))
             {
                 int count = Convert.ToInt32(cmd.ExecuteScalar());
                 cmd.Parameters.Clear();

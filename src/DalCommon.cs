@@ -288,14 +288,14 @@ namespace Obmetra.FrameWork7.ORM
 				sql.Append(",ROW_NUMBER() OVER (ORDER BY ").Append(query.OrderBySql).Append(") AS RowNo");
 			}
 			sql.Append(" FROM ").Append(em.TableName).Append(nolock ? ci.NoLockSql : "");
-			sql.Append(" WHERE ").Append(query.WhereSql);
+			sql.Append(string.IsNullOrEmpty(query.WhereSql) ? "" : " WHERE " + query.WhereSql);
 
 			if (pageNumber > 1)
 			{
 				if (dp.ProviderInfo == ProviderInfo.MsSql)
 				{
 					sql.Append(") as temp where RowNo BETWEEN ").Append((pageNumber - 1) * rowCount + 1)
-						.Append(" AND ").Append(pageNumber * rowCount);
+						.Append(" AND ").Append(pageNumber * rowCount).Append(" ORDER BY RowNo");
 				}
 			}
 			else if (!string.IsNullOrWhiteSpace(query.OrderBySql))
@@ -322,7 +322,8 @@ namespace Obmetra.FrameWork7.ORM
 		{
 			DbCommand cmd = CreateCommand(dp);
 			ComandInfo ci = dp.ProviderInfo.GetComandInfo();
-			string sql = "SELECT COUNT(1) FROM " + em.TableName + (nolock ? ci.NoLockSql : "")+" WHERE " + query.WhereSql;
+			string sql = "SELECT COUNT(1) FROM " + em.TableName + (nolock ? ci.NoLockSql : "")
+				+ (string.IsNullOrEmpty(query.WhereSql) ? "" : " WHERE " + query.WhereSql);
 			for (int i = 0; i < query.Parameters.Count; i++)
 			{
 				cmd.Parameters.Add(query.Parameters[i]);

@@ -183,7 +183,8 @@ namespace Obmetra.FrameWork7.ORM
         {
             if (this.mTran != null)
             {
-                throw new Exception("数据库事务开启后没有提交或回滚");
+                //事务开启后没有提交或回滚（如中途出错），回滚后照常释放连接和数据对象
+                this.Rollback();
             }
 
             if (!string.IsNullOrWhiteSpace(this.mDbKey) && ( !ProviderCommon.Tran.ContainsKey(this.mDbKey))) {

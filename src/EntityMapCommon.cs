@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Concurrent;
 using System.Collections.Generic;
 using System.Data;
 using System.Reflection;
@@ -56,7 +57,8 @@ namespace Obmetra.FrameWork7.ORM
             mTpyeToDbType.Add(typeof(Guid), DbType.Guid);
             mTpyeToDbType.Add(typeof(byte), DbType.Byte);
             mTpyeToDbType.Add(typeof(byte[]), DbType.Binary);
-            mEntityMap = new Dictionary<string, EntityMap>();
+            //映射缓存会被多个线程同时读写
+            mEntityMap = new ConcurrentDictionary<string, EntityMap>();
         }
 
         /// <summary>
@@ -265,8 +267,10 @@ namespace Obmetra.FrameWork7.ORM
         public static EntityMap GetEntityMap(EntityMap mainEM, Type subtype)
         {
             string subtypename = subtype.FullName;
-            if (mEntityMap.ContainsKey(subtypename))
-                return mEntityMap[subtypename];
+            //同一个子实体类可以用于不同的父实体，缓存键里带上父实体
+            string key = mainEM.TypeFullName + "/" + subtypename;
+            if (mEntityMap.ContainsKey(key))
+                return mEntityMap[key];
             var subem = new EntityMap(subtypename) { PrimaryKey=mainEM.PrimaryKey,TableName=mainEM.TableName,AutoConvert=mainEM.AutoConvert};
             string subFieldName = null;
             MethodInfo mi = null;
@@ -278,6 +282,9 @@ namespace Obmetra.FrameWork7.ORM
                 {
                     mem = mainEM.PropertyMap[subFieldName];
                     Type subpropType = (mem.FieldType == FieldType.Enum ? typeof(int) : subprop.PropertyType);
+                    //父实体对泛型（可空）类型记录的是其参数类型
+                    if (subpropType.IsGenericType)
+                        subpropType = subpropType.GetGenericArguments()[0];
                     if (!subpropType.Equals(mem.PropertyType))
                         throw new FormatException("子实体" + subtypename + "的属性" + subFieldName + "跟父实体" + mainEM.TypeFullName + "数据类型不一致");
                     var submem = new PropertyMap
@@ -315,8 +322,8 @@ namespace Obmetra.FrameWork7.ORM
             }
             lock (mLockObj)
             {
-                if (!mEntityMap.ContainsKey(subtypename))
-                    mEntityMap.Add(subtypename, subem);
+                if (!mEntityMap.ContainsKey(key))
+                    mEntityMap.Add(key, subem);
             }
             return subem;
         }

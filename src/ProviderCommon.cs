@@ -30,7 +30,7 @@ namespace Obmetra.FrameWork7.ORM
                     FieldFormat = "[{0}]",
                     ParaFormat = "@{0}",
                     ParaFormatSP = "@{0}",
-                    GetIdentitySql = "Select @@IDENTITY As [AutoId];",
+                    GetIdentitySql = "Select SCOPE_IDENTITY() As [AutoId];",
                     EncryptSql = "EncryptByKey(Key_GUID('mbskey_cusdata'),{0})",
                     DecryptSql = "CONVERT(nvarchar(800),DecryptByKey([{0}])) As [{0}]",
                     OpenKeySql = "OPEN SYMMETRIC KEY mbskey_cusdata DECRYPTION BY CERTIFICATE cert_mbs;",

@@ -1,7 +1,7 @@
 /*
  * Stand-in for SQL Server, which can't be had here: a command that rewrites the T-SQL that the
- * ORM library writes into SQLite's (TOP n becomes LIMIT n, WITH(NOLOCK) goes, @@IDENTITY becomes
- * last_insert_rowid(), '%'+x and x+'%' join with ||, CONVERT(type, x) and INT IDENTITY keys take
+ * ORM library writes into SQLite's (TOP n becomes LIMIT n, WITH(NOLOCK) goes, SCOPE_IDENTITY()
+ * becomes last_insert_rowid(), '%'+x and x+'%' join with ||, CONVERT(type, x) and INT IDENTITY keys take
  * SQLite's form, OPEN SYMMETRIC KEY opens the key on the connection) and hands back every value
  * typed by its column's declared type, as SQL Server's client does. It keeps procedures: CREATE
  * PROCEDURE name AS body stores the body in the file's StoredProcedures table, and a command of
@@ -136,7 +136,7 @@ namespace SqlServerStandIn
             sql = mOpenKey.Replace(sql, "");
             sql = Regex.Replace(sql, @"\s*WITH\s*\(\s*NOLOCK\s*\)", "", RegexOptions.IgnoreCase);
             sql = Regex.Replace(sql, @"\bSELECT\s+TOP\s+(\d+)\s+([^;]*)", "SELECT $2 LIMIT $1", RegexOptions.IgnoreCase);
-            sql = Regex.Replace(sql, @"@@IDENTITY", "last_insert_rowid()", RegexOptions.IgnoreCase);
+            sql = Regex.Replace(sql, @"SCOPE_IDENTITY\(\)", "last_insert_rowid()", RegexOptions.IgnoreCase);
             sql = Regex.Replace(sql, @"'%'\s*\+", "'%'||");
             sql = Regex.Replace(sql, @"\+\s*'%'", "||'%'");
             sql = Regex.Replace(sql, @"\bCONVERT\(\s*(\w+)(\(\s*\d+\s*\))?\s*,", "CONVERT('$1',", RegexOptions.IgnoreCase);

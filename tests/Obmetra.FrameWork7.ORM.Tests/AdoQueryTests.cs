@@ -33,6 +33,7 @@ namespace Obmetra.FrameWork7.ORM.Tests
         [Fact]
         public void QueryDataTakesEveryWhereType()
         {
+            Assert.Equal(new[] { 1, 2, 3, 4, 5 }, Ids());
             Assert.Equal(new[] { 2 }, Ids(new WhereField { Field = "Age", Value = "40" }));
             Assert.Equal(new[] { 1, 2, 3, 4 }, Ids(Where("Age", WhereType.NotEqual, 35)));
             Assert.Equal(new[] { 3 }, Ids(Where("Age", WhereType.LessThan, 30)));
@@ -89,11 +90,12 @@ namespace Obmetra.FrameWork7.ORM.Tests
         public void ExcuteProcReturnsResultSetsAndOutputValues()
         {
             Execute("CREATE PROCEDURE DeptStaff AS SELECT Id, Name FROM Employees WHERE DeptId = @dept ORDER BY Id;"
-                + " SET @total = (SELECT COUNT(1) FROM Employees WHERE DeptId = @dept); SELECT Name FROM Departments WHERE Id = @dept");
+                + " SET @total = (SELECT COUNT(1) FROM Employees WHERE DeptId = @dept); SET @runs = @runs + 1; SELECT Name FROM Departments WHERE Id = @dept");
             DbParameterCollection parameters = new DbParameterCollection
             {
                 new DbParameter { Name = "@dept", Value = 2, DbType = DbType.Int32 },
-                new DbParameter { Name = "@total", Direction = ParameterDirection.Output, DbType = DbType.Int32 }
+                new DbParameter { Name = "@total", Direction = ParameterDirection.Output, DbType = DbType.Int32 },
+                new DbParameter { Name = "@runs", Direction = ParameterDirection.InputOutput, Value = 4, DbType = DbType.Int32 }
             };
             using (IDbProvider db = Open())
             {
@@ -102,6 +104,7 @@ namespace Obmetra.FrameWork7.ORM.Tests
                 Assert.Equal(new[] { 2, 3, 5 }, data.Tables[0].Rows.Cast<DataRow>().Select(r => (int)r["Id"]));
                 Assert.Equal("Dev", data.Tables[1].Rows[0]["Name"]);
                 Assert.Equal(3, parameters["@total"].Value);
+                Assert.Equal(5, parameters["@runs"].Value);
             }
         }
 

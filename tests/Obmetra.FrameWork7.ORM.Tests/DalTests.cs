@@ -46,6 +46,7 @@ namespace Obmetra.FrameWork7.ORM.Tests
                 List<Department> list = new List<Department> { new Department { Name = "Ops" }, new Department { Name = "Hr" } };
                 dal.Add(list, true);
                 Assert.Equal(new[] { 3, 4 }, list.Select(x => x.Id));
+                dal.Add(new List<Department>(), true);
                 Assert.ThrowsAny<Exception>(() => dal.Add(new List<Department> { new Department { Name = "Law" }, new Department() }));
                 Assert.Equal(0, dal.Count(x => x.Name == "Law"));
             }
@@ -73,6 +74,8 @@ namespace Obmetra.FrameWork7.ORM.Tests
                 Assert.Equal("Bob", bob.Name);
                 Assert.Equal(2, bob.Id);
                 Assert.Equal("Cid", dal.Get(x => x.Name, x => x.Id == 3));
+                Assert.Equal("Sales", db.GetDal<Department>().Get<EmployeeName>(x => x.Id == 1).Name);
+                Assert.Equal(40, db.GetDal<EmployeeAge>().Get<NullableAge>(x => x.Id == 2).Age);
             }
         }
 
@@ -138,6 +141,7 @@ namespace Obmetra.FrameWork7.ORM.Tests
                     e.Age = 60;
                 }
                 Assert.Equal(2, dal.Update(list));
+                Assert.Equal(0, dal.Update(new List<Employee>()));
                 Assert.Equal(new[] { 6, 2 }, dal.GetList(x => x.Age == 60).Select(x => x.Version));
             }
         }
@@ -187,6 +191,20 @@ namespace Obmetra.FrameWork7.ORM.Tests
                 Assert.Equal(1, dal.Count(x => x.Name == "Kept"));
                 Assert.Equal(0, dal.Count(x => x.Name == "Gone"));
                 Assert.Equal(1, dal.Count(x => x.Name == "Ann"));
+            }
+            Action lost = () =>
+            {
+                using (IDbProvider db = Open())
+                {
+                    db.Begin();
+                    db.GetDal<Employee>().Add(NewEmployee("Lost"));
+                    throw new InvalidOperationException();
+                }
+            };
+            Assert.Throws<InvalidOperationException>(lost);
+            using (IDbProvider db = Open())
+            {
+                Assert.Equal(0, db.GetDal<Employee>().Count(x => x.Name == "Lost"));
             }
         }
 

@@ -51,6 +51,24 @@ namespace Obmetra.FrameWork7.ORM.Tests
         public string Name { get; set; }
     }
 
+    [Entity(TableName = "Employees")]
+    public class EmployeeAge
+    {
+        [Property(FieldName = "Id", FieldType = FieldType.Id, IsPk = true)]
+        public int Id { get; set; }
+
+        [Property(FieldName = "Age")]
+        public int? Age { get; set; }
+    }
+
+    /// <summary>
+    /// EmployeeAge's nullable age.
+    /// </summary>
+    public class NullableAge
+    {
+        public int? Age { get; set; }
+    }
+
     [Entity(TableName = "Departments")]
     public class Department
     {

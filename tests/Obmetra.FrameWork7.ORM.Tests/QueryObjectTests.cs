@@ -20,6 +20,8 @@ namespace Obmetra.FrameWork7.ORM.Tests
                 IDalQuery<Employee> desc = dal.GetDalQuery().Where(x => x.DeptId == 2).OrderByDesc(x => x.Age);
                 Assert.Equal(new[] { "Bob", null, "Cid" }, dal.GetList(desc).Select(x => x.Name));
                 Assert.Equal(3, dal.Count(desc));
+                Assert.Equal(new[] { 5, 4 }, dal.GetList(dal.GetDalQuery().OrderByDesc(x => x.Id), false, 2).Select(x => x.Id));
+                Assert.Equal(5, dal.Count(dal.GetDalQuery()));
             }
         }
 
