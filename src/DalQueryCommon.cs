@@ -69,7 +69,7 @@ namespace Obmetra.FrameWork7.ORM
         public void Where<TJoin>(Expression<Func<TJoin, bool>> exp, bool single = true, string tablename = null)
         {
             // Predicates whose body is a binary expression or a call of a condition helper such as
-            // Like become SQL. Any other predicate leaves the query unchanged.
+            // Like become SQL. Any other predicate is refused rather than dropped.
             if (exp.Body is BinaryExpression || exp.Body is MethodCallExpression)
             {
                 BuildResult result = null;
@@ -85,6 +85,10 @@ namespace Obmetra.FrameWork7.ORM
                     result = BuilderFactory.GetConditionBuilder(_proinfo, _QueryResult.Parameters.Count, tablename ?? mTableName).Build(exp);
                 }
                 AddWhere(result);
+            }
+            else
+            {
+                throw new NotSupportedException("不支持的查询条件：" + exp.Body);
             }
         }
 

@@ -88,12 +88,12 @@ namespace Obmetra.FrameWork7.ORM
             {
                 sb.Append(mJoinSql[key]());
             }
-            sb.Append(" WHERE ").Append(qr.WhereSql);
+            sb.Append(string.IsNullOrEmpty(qr.WhereSql) ? "" : " WHERE " + qr.WhereSql);
             if (pageNumber > 1)
             {
                 if(dp.ProviderInfo == ProviderInfo.SqlServer)
                 {
-                    sb.Append(") as temp where RowNo BETWEEN ").Append((pageNumber - 1) * rowCount + 1).Append(" AND ").Append(pageNumber * rowCount);
+                    sb.Append(") as temp where RowNo BETWEEN ").Append((pageNumber - 1) * rowCount + 1).Append(" AND ").Append(pageNumber * rowCount).Append(" ORDER BY RowNo");
                 }
             }
             else if (!count && !string.IsNullOrWhiteSpace(qr.OrderBySql))

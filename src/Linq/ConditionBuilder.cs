@@ -167,8 +167,20 @@ namespace Obmetra.FrameWork7.ORM.Linq
         /// <returns></returns>
         protected override Expression VisitMethodCall(MethodCallExpression mce)
         {
+            // 只有QueryExtensions中的条件函数能转换为SQL
+            if (mce.Method.DeclaringType != typeof(QueryExtensions))
+            {
+                throw new NotSupportedException("不支持的查询函数：" + mce.Method.Name);
+            }
             Visit(mce.Arguments[0]);
-            Visit(mce.Arguments[1]);
+            Expression items = mce.Arguments[1];
+            if (items is ConstantExpression array && array.Value is Array)
+            {
+                // 数组变量（如 x.Id.In(ids)）按数组字面量处理，每个元素各作一个参数
+                Type itemType = array.Type.GetElementType();
+                items = Expression.NewArrayInit(itemType, ((Array)array.Value).Cast<object>().Select(v => Expression.Constant(v, itemType)));
+            }
+            Visit(items);
             string right = _conditionParts.Pop();
             var left = _conditionParts.Pop();
             // 错误参数处理

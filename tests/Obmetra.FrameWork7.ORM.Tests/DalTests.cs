@@ -222,6 +222,10 @@ namespace Obmetra.FrameWork7.ORM.Tests
                 Assert.Equal(new[] { 2, 5 }, dal.GetList(x => x.Id.In(new[] { 2, 5 })).Select(x => x.Id));
                 Assert.Equal(new[] { 1, 4 }, dal.GetList(x => x.Id.NotIn(new[] { 2, 3, 5 })).Select(x => x.Id));
                 Assert.Equal(new[] { 1, 5 }, dal.GetList(x => x.Age.Between(30, 35)).Select(x => x.Id));
+                int[] others = { 2, 3, 5 };
+                Assert.Equal(new[] { 1, 4 }, dal.GetList(x => x.Id.NotIn(others)).Select(x => x.Id));
+                Assert.Throws<NotSupportedException>(() => dal.GetList(x => !(x.Age > 30)));
+                Assert.Throws<NotSupportedException>(() => dal.GetList(x => x.Name.StartsWith("A")));
             }
         }
 

@@ -47,6 +47,7 @@ namespace Obmetra.FrameWork7.ORM.Tests
                 Assert.Equal(new[] { 3, 1 }, dal.GetList(query, false, 2).Select(x => x.Id));
                 Assert.Equal(new[] { 5, 2 }, dal.GetList(query, false, 2, 2).Select(x => x.Id));
                 Assert.Equal(4, dal.Count(query));
+                Assert.Equal(5, dal.Count(dal.GetLambdaQuery()));
                 Assert.Throws<ArgumentException>(() => dal.GetList(dal.GetLambdaQuery().Where(x => x.Age > 20), false, 2));
             }
         }
@@ -121,7 +122,7 @@ namespace Obmetra.FrameWork7.ORM.Tests
                 Assert.Equal(string.Format(select, " WITH(NOLOCK)").Replace(",ROW", "") + " ORDER BY Department.[Name] ASC", query.ToString());
                 Assert.Equal(string.Format(select, "").Replace("SELECT ", "SELECT TOP 300 ").Replace(",ROW", "") + " ORDER BY Department.[Name] ASC", query.ToString());
                 Assert.Equal("SELECT * FROM (" + string.Format(select, "").Replace("ROW", "ROW_NUMBER() OVER (ORDER BY Department.[Name] ASC) AS RowNo")
-                    + ") as temp where RowNo BETWEEN 301 AND 600", query.ToString());
+                    + ") as temp where RowNo BETWEEN 301 AND 600 ORDER BY RowNo", query.ToString());
                 Assert.Equal(string.Empty, query.ToString());
             }
         }
