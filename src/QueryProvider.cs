@@ -88,8 +88,9 @@ namespace Obmetra.FrameWork7.ORM
             StringBuilder sql = new StringBuilder();
             sql.Append("SELECT ");
             // The paging form is SELECT * FROM (SELECT columns, row_number() over (order) as
-            // rownumber FROM source WHERE ...) as temp where rownumber between first and last. SQL
-            // Server needs an ORDER BY inside OVER, so an OrderBy must have been applied.
+            // rownumber FROM source WHERE ...) as temp where rownumber between first and last
+            // order by rownumber. SQL Server needs an ORDER BY inside OVER, so an OrderBy must
+            // have been applied.
             if (_isPage)
             {
                 sql.Append("*");
@@ -139,9 +140,10 @@ namespace Obmetra.FrameWork7.ORM
                                 if (_joinArgs.TableList.ContainsKey(member.Name))
                                 {
                                     sql.Append(_joinArgs.TableList[member.Name].TableName);
-                                    sql.Append(".* ");
+                                    sql.Append(".* ,");
                                 }
                             }
+                            sql.Remove(sql.Length - 1, 1);
                         }
                     }
                     else
@@ -150,7 +152,7 @@ namespace Obmetra.FrameWork7.ORM
                     }
                 }
                 // The ORDER BY text sits inside OVER(...), so the numbering follows the requested
-                // order. The paging form writes no outer ORDER BY.
+                // order; the outer query orders the page by that number.
                 sql.Append(",row_number() over (");
                 sql.Append(_orderBySql);
                 sql.Append(")as rownumber ");
@@ -208,6 +210,7 @@ namespace Obmetra.FrameWork7.ORM
                 sql.Append((_pageNumber - 1) * _rowCount + 1);
                 sql.Append(" and ");
                 sql.Append((_rowCount * _pageNumber));
+                sql.Append(" order by rownumber");
             }
             else
             {
@@ -252,9 +255,10 @@ namespace Obmetra.FrameWork7.ORM
                                 if (_joinArgs.TableList.ContainsKey(member.Name))
                                 {
                                     sql.Append(_joinArgs.TableList[member.Name].TableName);
-                                    sql.Append(".* ");
+                                    sql.Append(".* ,");
                                 }
                             }
+                            sql.Remove(sql.Length - 1, 1);
                         }
                     }
                     else
@@ -316,9 +320,9 @@ namespace Obmetra.FrameWork7.ORM
         }
 
         /// <summary>
-        /// Non-generic entry point that builds a Query&lt;&gt; through reflection. It rethrows the
-        /// inner exception of a TargetInvocationException so callers see the constructor's own
-        /// exception type.
+        /// Non-generic entry point that hands the expression to CreateQuery&lt;TElement&gt; through
+        /// reflection. It rethrows the inner exception of a TargetInvocationException so callers
+        /// see the generic method's own exception type.
         /// </summary>
         public IQueryable CreateQuery(Expression expression)
         {
@@ -332,10 +336,12 @@ namespace Obmetra.FrameWork7.ORM
             Type queryType;
             try
             {
-                queryType = typeof(Query<>).MakeGenericType(null as Type);
-                object[] constructorArgs = new object[] { this, expression };
-
-                return (IQueryable)Activator.CreateInstance(queryType, constructorArgs);
+                // The element type is T of the IQueryable<T> that the expression gives, and the
+                // generic CreateQuery parses the call as it does any operator's.
+                queryType = new[] { expression.Type }.Concat(expression.Type.GetInterfaces())
+                    .First(t => t.IsGenericType && t.GetGenericTypeDefinition() == typeof(IQueryable<>));
+                return (IQueryable)GetType().GetMethods().First(m => m.Name == "CreateQuery" && m.IsGenericMethod)
+                    .MakeGenericMethod(queryType.GetGenericArguments()[0]).Invoke(this, new object[] { expression });
             }
             catch (System.Reflection.TargetInvocationException tie)
             {

@@ -162,9 +162,13 @@ namespace Obmetra.FrameWork7.ORM
             // Every visited member is recorded, mapped or not. QueryProvider matches these names
             // against join table keys.
             _Args.AnonymousMembers.Add(node.Member);
-            // For a nested access a.B.C, the outer member's text is written before the inner
-            // one's. The lambda parameter at the bottom writes nothing.
+            // For a nested access a.B.C only the outer member's text and field name are kept; the
+            // inner members are still recorded. The lambda parameter at the bottom writes nothing.
+            int length = _Out.Length;
+            string outerField = fieldName;
             Visit(node.Expression);
+            _Out.Length = length;
+            fieldName = outerField;
             return node;
         }
         #endregion

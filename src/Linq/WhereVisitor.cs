@@ -186,7 +186,6 @@ namespace Obmetra.FrameWork7.ORM.Linq
             {
                 this.Out(oper);
                 this.Out(" ");
-                rightExp = node.Right;
                 this.Visit(node.Right);
             }
             this.Out(")");
@@ -272,8 +271,6 @@ namespace Obmetra.FrameWork7.ORM.Linq
             return node;
         }
 
-        Expression rightExp = null;
-
         /// <summary>
         /// 参数对象中间插入参数名
         /// </summary>
@@ -284,7 +281,7 @@ namespace Obmetra.FrameWork7.ORM.Linq
                 string n = this.GetParamerName();
                 this.Out(n);
 
-                _Args.Arguments[n] = new ValueVisitor().GetMemberValue(rightExp);
+                _Args.Arguments[n] = node.Value;
             }
             else
                 Out("null");
@@ -320,10 +317,12 @@ namespace Obmetra.FrameWork7.ORM.Linq
 
                 case ExpressionType.Quote:
                     break;
-                default:
-                    Out(node.NodeType.ToString());
-                    Out("(");
+                case ExpressionType.Negate:
+                case ExpressionType.NegateChecked:
+                    this.Out("-(");
                     break;
+                default:
+                    throw new NotSupportedException("不支持的运算：" + node.NodeType);
             }
             this.Visit(node.Operand);
             switch (node.NodeType)
@@ -353,6 +352,20 @@ namespace Obmetra.FrameWork7.ORM.Linq
                     Out(" Like ");
                     VisitProperty(node, "", "%");
                     break;
+                case "Contains" when node.Object == null || node.Object.Type != typeof(string):
+                    // 集合的Contains是成员测试：元素 IN (集合中的各个值)
+                    this.Visit(node.Object == null ? node.Arguments[1] : node.Arguments[0]);
+                    Out(" IN (");
+                    string comma = "";
+                    foreach (object item in (System.Collections.IEnumerable)new ValueVisitor().GetMemberValue(node.Object ?? node.Arguments[0]))
+                    {
+                        string n = this.GetParamerName();
+                        Out(comma + n);
+                        _Args.Arguments[n] = item;
+                        comma = ",";
+                    }
+                    Out(")");
+                    break;
                 case "Contains":
                     this.Visit(node.Object);
                     Out(" Like ");
@@ -363,6 +376,8 @@ namespace Obmetra.FrameWork7.ORM.Linq
                     Out(" Like ");
                     VisitProperty(node, "%", "");
                     break;
+                default:
+                    throw new NotSupportedException("不支持的查询函数：" + node.Method.Name);
             }
             return node;
         }

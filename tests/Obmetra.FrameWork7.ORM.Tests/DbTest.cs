@@ -93,6 +93,11 @@ namespace Obmetra.FrameWork7.ORM.Tests
 
         [Property(FieldName = "DeptName", FieldType = FieldType.NoMappingDb)]
         public string DeptName { get; set; }
+
+        /// <summary>
+        /// Not mapped: a navigation property that a LINQ join reads through.
+        /// </summary>
+        public Department Dept { get; set; }
     }
 
     [Entity(TableName = "Customers")]
