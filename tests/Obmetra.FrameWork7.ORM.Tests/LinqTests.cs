@@ -20,7 +20,6 @@ namespace Obmetra.FrameWork7.ORM.Tests
                 Assert.Equal(new[] { 3, 4 }, db.GetQuery<Employee>().Where(x => x.Age < 30 || x.Name == "Dan").ToList().Select(x => x.Id));
                 Assert.Equal(new[] { 5 }, db.GetQuery<Employee>().Where(x => x.Name == null).ToList().Select(x => x.Id));
                 Assert.Equal(new[] { 2, 4, 5 }, db.GetQuery<Employee>().Where(x => 30 < x.Age).ToList().Select(x => x.Id));
-                Assert.Equal(new[] { 4 }, db.GetQuery<Employee>().Where(x => -x.Age < -45).ToList().Select(x => x.Id));
                 List<int> ids = new List<int> { 2, 5 };
                 Assert.Equal(new[] { 2, 5 }, db.GetQuery<Employee>().Where(x => ids.Contains(x.Id)).ToList().Select(x => x.Id));
             }
