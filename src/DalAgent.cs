@@ -26,7 +26,7 @@ namespace Obmetra.FrameWork7.ORM
         public void Add(T entity, bool getId = false)
         {
             CheckDbKey();
-            using (IDbProvider dp = new DbProvider().Init(_DbKey) as IDbProvider)
+            using (IDbProvider dp = new DbProvider().Init(_DbKey))
             {
                 new Dal<T>(dp as DbProvider).Add(entity, getId);
             }
@@ -35,7 +35,7 @@ namespace Obmetra.FrameWork7.ORM
         public void AddEx(object entity, bool getId = false)
         {
             CheckDbKey();
-            using (IDbProvider dp = new DbProvider().Init(_DbKey) as IDbProvider)
+            using (IDbProvider dp = new DbProvider().Init(_DbKey))
             {
                 new Dal<T>(dp as DbProvider).AddEx(entity, getId);
             }
@@ -44,7 +44,7 @@ namespace Obmetra.FrameWork7.ORM
         public void Add(IList<T> entitylist, bool getId = false)
         {
             CheckDbKey();
-            using (IDbProvider dp = new DbProvider().Init(_DbKey) as IDbProvider)
+            using (IDbProvider dp = new DbProvider().Init(_DbKey))
             {
                 new Dal<T>(dp as DbProvider).Add(entitylist, getId);
             }
@@ -53,7 +53,7 @@ namespace Obmetra.FrameWork7.ORM
         public int Delete(T entity)
         {
             CheckDbKey();
-            using (IDbProvider dp = new DbProvider().Init(_DbKey) as IDbProvider)
+            using (IDbProvider dp = new DbProvider().Init(_DbKey))
             {
                 return new Dal<T>(dp as DbProvider).Delete(entity);
             }
@@ -62,7 +62,7 @@ namespace Obmetra.FrameWork7.ORM
         public int DeleteEx(object entity)
         {
             CheckDbKey();
-            using (IDbProvider dp = new DbProvider().Init(_DbKey) as IDbProvider)
+            using (IDbProvider dp = new DbProvider().Init(_DbKey))
             {
                 return new Dal<T>(dp as DbProvider).DeleteEx(entity);
             }
@@ -71,7 +71,7 @@ namespace Obmetra.FrameWork7.ORM
         public int Delete(IList<T> entitylist)
         {
             CheckDbKey();
-            using (IDbProvider dp = new DbProvider().Init(_DbKey) as IDbProvider)
+            using (IDbProvider dp = new DbProvider().Init(_DbKey))
             {
                 return new Dal<T>(dp as DbProvider).Delete(entitylist);
             }
@@ -80,7 +80,7 @@ namespace Obmetra.FrameWork7.ORM
         public int Delete(Expression<Func<T, bool>> exp)
         {
             CheckDbKey();
-            using (IDbProvider dp = new DbProvider().Init(_DbKey) as IDbProvider)
+            using (IDbProvider dp = new DbProvider().Init(_DbKey))
             {
                 return new Dal<T>(dp as DbProvider).Delete(exp);
             }
@@ -89,7 +89,7 @@ namespace Obmetra.FrameWork7.ORM
         public int Update(T entity)
         {
             CheckDbKey();
-            using (IDbProvider dp = new DbProvider().Init(_DbKey) as IDbProvider)
+            using (IDbProvider dp = new DbProvider().Init(_DbKey))
             {
                 return new Dal<T>(dp as DbProvider).Update(entity);
             }
@@ -98,7 +98,7 @@ namespace Obmetra.FrameWork7.ORM
         public int UpdateEx(object entity)
         {
             CheckDbKey();
-            using (IDbProvider dp = new DbProvider().Init(_DbKey) as IDbProvider)
+            using (IDbProvider dp = new DbProvider().Init(_DbKey))
             {
                 return new Dal<T>(dp as DbProvider).UpdateEx(entity);
             }
@@ -107,7 +107,7 @@ namespace Obmetra.FrameWork7.ORM
         public int Update(IList<T> entitylist)
         {
             CheckDbKey();
-            using (IDbProvider dp = new DbProvider().Init(_DbKey) as IDbProvider)
+            using (IDbProvider dp = new DbProvider().Init(_DbKey))
             {
                 return new Dal<T>(dp as DbProvider).Update(entitylist);
             }
@@ -117,7 +117,7 @@ namespace Obmetra.FrameWork7.ORM
             where TResult : class
         {
             CheckDbKey();
-            using (IDbProvider dp = new DbProvider().Init(_DbKey) as IDbProvider)
+            using (IDbProvider dp = new DbProvider().Init(_DbKey))
             {
                 return new Dal<T>(dp as DbProvider).Update<TResult>(entity, exp);
             }
@@ -127,7 +127,7 @@ namespace Obmetra.FrameWork7.ORM
             where TResult : class
         {
             CheckDbKey();
-            using (IDbProvider dp = new DbProvider().Init(_DbKey) as IDbProvider)
+            using (IDbProvider dp = new DbProvider().Init(_DbKey))
             {
                 return new Dal<T>(dp as DbProvider).Update<TResult>(update, where);
             }
@@ -136,7 +136,7 @@ namespace Obmetra.FrameWork7.ORM
         public int Count(Expression<Func<T, bool>> exp, bool nolock = false)
         {
             CheckDbKey();
-            using (IDbProvider dp = new DbProvider().Init(_DbKey) as IDbProvider)
+            using (IDbProvider dp = new DbProvider().Init(_DbKey))
             {
                 return new Dal<T>(dp as DbProvider).Count(exp, nolock);
             }
@@ -145,7 +145,7 @@ namespace Obmetra.FrameWork7.ORM
         public int Count(IDalQuery<T> query, bool nolock = false)
         {
             CheckDbKey();
-            using (IDbProvider dp = new DbProvider().Init(_DbKey) as IDbProvider)
+            using (IDbProvider dp = new DbProvider().Init(_DbKey))
             {
                 return new Dal<T>(dp as DbProvider).Count(query, nolock);
             }
@@ -154,7 +154,7 @@ namespace Obmetra.FrameWork7.ORM
         public int Count(ILambdaQuery<T> query, bool nolock = false)
         {
             CheckDbKey();
-            using (IDbProvider dp = new DbProvider().Init(_DbKey) as IDbProvider)
+            using (IDbProvider dp = new DbProvider().Init(_DbKey))
             {
                 return new Dal<T>(dp as DbProvider).Count(query, nolock);
             }
@@ -163,7 +163,7 @@ namespace Obmetra.FrameWork7.ORM
         public object Sum(Expression<Func<T, object>> select, Expression<Func<T, bool>> where)
         {
             CheckDbKey();
-            using (IDbProvider dp = new DbProvider().Init(_DbKey) as IDbProvider)
+            using (IDbProvider dp = new DbProvider().Init(_DbKey))
             {
                 return new Dal<T>(dp as DbProvider).Sum(select, where);
             }
@@ -172,7 +172,7 @@ namespace Obmetra.FrameWork7.ORM
         public T Get(Expression<Func<T, bool>> exp, bool nolock = false)
         {
             CheckDbKey();
-            using (IDbProvider dp = new DbProvider().Init(_DbKey) as IDbProvider)
+            using (IDbProvider dp = new DbProvider().Init(_DbKey))
             {
                 return new Dal<T>(dp as DbProvider).Get(exp, nolock);
             }
@@ -182,7 +182,7 @@ namespace Obmetra.FrameWork7.ORM
             where TResult : new()
         {
             CheckDbKey();
-            using (IDbProvider dp = new DbProvider().Init(_DbKey) as IDbProvider)
+            using (IDbProvider dp = new DbProvider().Init(_DbKey))
             {
                 return new Dal<T>(dp as DbProvider).Get<TResult>(exp, nolock);
             }
@@ -191,7 +191,7 @@ namespace Obmetra.FrameWork7.ORM
         public object Get(Expression<Func<T, object>> select, Expression<Func<T, bool>> where, bool nolock = false)
         {
             CheckDbKey();
-            using (IDbProvider dp = new DbProvider().Init(_DbKey) as IDbProvider)
+            using (IDbProvider dp = new DbProvider().Init(_DbKey))
             {
                 return new Dal<T>(dp as DbProvider).Get(select, where, nolock);
             }
@@ -200,7 +200,7 @@ namespace Obmetra.FrameWork7.ORM
         public IList<T> GetList(Expression<Func<T, bool>> exp, bool nolock = false)
         {
             CheckDbKey();
-            using (IDbProvider dp = new DbProvider().Init(_DbKey) as IDbProvider)
+            using (IDbProvider dp = new DbProvider().Init(_DbKey))
             {
                 return new Dal<T>(dp as DbProvider).GetList(exp, nolock);
             }
@@ -210,7 +210,7 @@ namespace Obmetra.FrameWork7.ORM
             where TResult : new()
         {
             CheckDbKey();
-            using (IDbProvider dp = new DbProvider().Init(_DbKey) as IDbProvider)
+            using (IDbProvider dp = new DbProvider().Init(_DbKey))
             {
                 return new Dal<T>(dp as DbProvider).GetList<TResult>(exp, nolock);
             }
@@ -227,7 +227,7 @@ namespace Obmetra.FrameWork7.ORM
         public IList<T> GetList(IDalQuery<T> query, bool nolock = false, int rowCount = 0, int pageNumber = 0)
         {
             CheckDbKey();
-            using (IDbProvider dp = new DbProvider().Init(_DbKey) as IDbProvider)
+            using (IDbProvider dp = new DbProvider().Init(_DbKey))
             {
                 return new Dal<T>(dp as DbProvider).GetList(query, nolock, rowCount, pageNumber);
             }
@@ -245,7 +245,7 @@ namespace Obmetra.FrameWork7.ORM
             where TResult : new()
         {
             CheckDbKey();
-            using (IDbProvider dp = new DbProvider().Init(_DbKey) as IDbProvider)
+            using (IDbProvider dp = new DbProvider().Init(_DbKey))
             {
                 return new Dal<T>(dp as DbProvider).GetList<TResult>(query, nolock, rowCount, pageNumber);
             }
@@ -254,7 +254,7 @@ namespace Obmetra.FrameWork7.ORM
         public IList<T> GetList(ILambdaQuery<T> query, bool nolock = false, int rowCount = 0, int pageNumber = 0)
         {
             CheckDbKey();
-            using (IDbProvider dp = new DbProvider().Init(_DbKey) as IDbProvider)
+            using (IDbProvider dp = new DbProvider().Init(_DbKey))
             {
                 return new Dal<T>(dp as DbProvider).GetList(query, nolock, rowCount, pageNumber);
             }
@@ -287,7 +287,7 @@ namespace Obmetra.FrameWork7.ORM
         private ProviderInfo GetProviderInfo()
         {
             CheckDbKey();
-            using (IDbProvider dp = new DbProvider().Init(_DbKey) as IDbProvider)
+            using (IDbProvider dp = new DbProvider().Init(_DbKey))
             {
                 return (dp as DbProvider).ProviderInfo;
             }

@@ -36,7 +36,7 @@ namespace Obmetra.FrameWork7.ORM.Linq
             _Index = _Args.Arguments.Count;
 
             PartialEvaluator s = new PartialEvaluator();
-            Expression ep = s.Eval((args.Exp as MethodCallExpression).Arguments[1] as Expression);
+            Expression ep = s.Eval((args.Exp as MethodCallExpression).Arguments[1]);
 
             if (IsNullWhere(ep))
                 return;
