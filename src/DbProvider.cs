@@ -137,9 +137,7 @@ namespace Obmetra.FrameWork7.ORM
         /// <returns></returns>
         public IQuery<T> GetQuery<T>()where T:class,new()
         {
-            Query<T> query = new Query<T>(this);
-            return query;
-
+            return new Query<T>(this);
         }
 
 

@@ -111,8 +111,7 @@ namespace Obmetra.FrameWork7.ORM
                 generator.Emit(OpCodes.Unbox, type);
                 if (mValueTpyeOpCodes.ContainsKey(type))
                 {
-                    var code = mValueTpyeOpCodes[type];
-                    generator.Emit(code);
+                    generator.Emit(mValueTpyeOpCodes[type]);
                 }
                 else
                     generator.Emit(OpCodes.Ldobj, type);

@@ -37,8 +37,7 @@ namespace Obmetra.FrameWork7.ORM
         public string GetJoinSql()
         {
             EntityMap em = EntityMapCommon.GetEntityMap(typeof(TJion));
-            string sql = " " + Operate + " "  + em.TableName + mNoLockSql +  " AS " + TableName + " ON " + mQueryCommon.QueryResult.WhereSql + "\r" ;
-            return sql;
+            return " " + Operate + " "  + em.TableName + mNoLockSql +  " AS " + TableName + " ON " + mQueryCommon.QueryResult.WhereSql + "\r" ;
         }
         #endregion
 

@@ -326,13 +326,6 @@ namespace Obmetra.FrameWork7.ORM
         /// </summary>
         public IQueryable CreateQuery(Expression expression)
         {
-            //支持方法调用表达式
-            if (expression.NodeType == ExpressionType.Call)
-            {
-                var me = (expression as MethodCallExpression);
-                var methodName = me.Method.Name;
-            }
-
             Type queryType;
             try
             {
@@ -438,9 +431,7 @@ namespace Obmetra.FrameWork7.ORM
         /// </summary>
         public object Execute(Expression expression)
         {
-            string sql = GetSql(typeof(Object));
-            object obj = sql;
-            return obj;
+            return GetSql(typeof(Object));
         }
 
         /// <summary>

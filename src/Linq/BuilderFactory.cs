@@ -14,12 +14,7 @@ namespace Obmetra.FrameWork7.ORM.Linq
         /// <returns></returns>
         public static IBuilder GetUpdateBuilder(ProviderInfo pinfo)
         {
-             
-            
-            IBuilder builder= new UpdateBuilder(pinfo);
-
-            return builder;
-
+            return new UpdateBuilder(pinfo);
         }
 
 
@@ -31,23 +26,13 @@ namespace Obmetra.FrameWork7.ORM.Linq
         /// <returns></returns>
         public static IBuilder GetConditionBuilder(ProviderInfo pinfo, int startArgNo, params string[] tablenames)
         {
-             
-             
-            IBuilder builder= new ConditionBuilder(pinfo, startArgNo, tablenames);
-
-
-            return builder;
+            return new ConditionBuilder(pinfo, startArgNo, tablenames);
         }
 
 
         public static IBuilder GetOrderByBuilder(OrderByDirection direction, ProviderInfo pinfo, string tablename = null)
         {
-             
-             
-            IBuilder builder = new OrderByBuilder(direction, pinfo, tablename);
-
-
-            return builder;
+            return new OrderByBuilder(direction, pinfo, tablename);
         }
     }
 }

@@ -150,13 +150,10 @@ namespace Obmetra.FrameWork7.ORM.Linq
             foreach (Expression expression in node.Expressions)
             {
                 Visit(expression);
-                string str = _conditionParts.Pop();
-                sb.Append(str).Append(",");
+                sb.Append(_conditionParts.Pop()).Append(",");
             }
 
-            string s = sb.ToString(0, sb.Length - 1);
-
-            _conditionParts.Push(s);
+            _conditionParts.Push(sb.ToString(0, sb.Length - 1));
 
             return node;
         }

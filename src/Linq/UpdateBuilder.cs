@@ -69,9 +69,7 @@ namespace Obmetra.FrameWork7.ORM.Linq
             }
             if (exp.NodeType == ExpressionType.MemberAccess)
             {
-                object value = Expression.Lambda(exp).Compile().DynamicInvoke();
-
-                return value;
+                return Expression.Lambda(exp).Compile().DynamicInvoke();
             }
             return null;
         }

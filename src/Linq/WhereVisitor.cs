@@ -78,8 +78,7 @@ namespace Obmetra.FrameWork7.ORM.Linq
 
         private string GetParamerName()
         {
-            int n = _Index++;
-            return string.Concat("@P", n);
+            return string.Concat("@P", _Index++);
         }
 
         private void Out(string s)
