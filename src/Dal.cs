@@ -390,11 +390,11 @@ namespace Obmetra.FrameWork7.ORM
         public object Sum(Expression<Func<T, object>> select, Expression<Func<T,bool>> where)
         {
             Linq.SelectBuilder lb = new Linq.SelectBuilder();
-            string exp = lb.GetPropertyName(select);
+            string propertyName = lb.GetPropertyName(select);
             object result;
-            if (mEntityMap.PropertyMap.ContainsKey(exp))
+            if (mEntityMap.PropertyMap.ContainsKey(propertyName))
             {
-                using (DbCommand cmd = DalCommon.GetSumCommand(mEntityMap, mDb, GetQuery(where), exp))
+                using (DbCommand cmd = DalCommon.GetSumCommand(mEntityMap, mDb, GetQuery(where), propertyName))
                 {
                     cmd.Transaction = mDb.Tran;
                     result = cmd.ExecuteScalar();
@@ -441,11 +441,11 @@ namespace Obmetra.FrameWork7.ORM
         public object Get(Expression<Func<T, object>> select, Expression<Func<T, bool>> where, bool nolock = false)
         {
             Linq.SelectBuilder lb = new Linq.SelectBuilder();
-            string exp = lb.GetPropertyName(select);
+            string propertyName = lb.GetPropertyName(select);
             object result;
-            if (mEntityMap.PropertyMap.ContainsKey(exp))
+            if (mEntityMap.PropertyMap.ContainsKey(propertyName))
             {
-                using (DbCommand cmd = DalCommon.GetSelectCommand(mEntityMap, mDb, GetQuery(where), nolock, exp))
+                using (DbCommand cmd = DalCommon.GetSelectCommand(mEntityMap, mDb, GetQuery(where), nolock, propertyName))
                 {
                     result = cmd.ExecuteScalar();
                 }

@@ -348,8 +348,8 @@ namespace Obmetra.FrameWork7.ORM
 
 		public static object AutoConvert(object value, Type type)
 		{
-			Type tempto = value == null ? null : value.GetType();
-			if (value != null && type.Equals(tempto))
+			Type valueType = value == null ? null : value.GetType();
+			if (value != null && type.Equals(valueType))
 			{
 				return value;
 			}
@@ -397,7 +397,7 @@ namespace Obmetra.FrameWork7.ORM
 				return m.Invoke(null, new object[] { string.Format("{0:0}", value) });
 
 			}
-			if (type.Equals(typeof(bool)) && (tempto.Equals(typeof(byte)) || tempto.Equals(typeof(int)) || tempto.Equals(typeof(Int64))))
+			if (type.Equals(typeof(bool)) && (valueType.Equals(typeof(byte)) || valueType.Equals(typeof(int)) || valueType.Equals(typeof(Int64))))
 			{
 				return Convert.ToInt64(string.Format("{0:0}", value)) == 0 ? false : true;
 			}

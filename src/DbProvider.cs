@@ -30,15 +30,15 @@ namespace Obmetra.FrameWork7.ORM
             ConnInfo ci = null;
             this.mDbKey = dbkey;
 
-            ConfigSetting SS = ConfigurationManager.GetSection("obmetraOrm") as ConfigSetting;
-            if (SS == null)
+            ConfigSetting setting = ConfigurationManager.GetSection("obmetraOrm") as ConfigSetting;
+            if (setting == null)
             {
                 IConfiger config = ServiceFactory.GetDefaultConfiger();
                 ci = config.Get<ConnInfo>(dbkey);
 
             }
             else {
-                DbConfigElement db = SS.DbConfigs[dbkey];
+                DbConfigElement db = setting.DbConfigs[dbkey];
                 if (db != null && !string.IsNullOrWhiteSpace(db.Type))
                 {
 

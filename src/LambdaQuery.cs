@@ -255,16 +255,16 @@ namespace Obmetra.FrameWork7.ORM
             {
                 throw new ArgumentException("指定的对象别名已经存在", "tablename");
             }
-            JoinQuery<T, TJoin> temp = new JoinQuery<T, TJoin>(this, mProviderInfo, nolock, mQueryCommon.QueryResult.Parameters);
-            temp.TableName = tablename;
-            temp.Operate = operate;
-            mJoinQuery.Add(tablename, temp);
+            JoinQuery<T, TJoin> joinQuery = new JoinQuery<T, TJoin>(this, mProviderInfo, nolock, mQueryCommon.QueryResult.Parameters);
+            joinQuery.TableName = tablename;
+            joinQuery.Operate = operate;
+            mJoinQuery.Add(tablename, joinQuery);
             Func<string> f = () =>
             {
-                return temp.GetJoinSql();
+                return joinQuery.GetJoinSql();
             };
             mJoinSql.Add(tablename, f);
-            return temp;
+            return joinQuery;
         }
         #endregion
         #region IQuery<T> 成员

@@ -139,16 +139,16 @@ namespace Obmetra.FrameWork7.ORM
             }
             if (mConn.ContainsKey(dbkey))
             {
-                DbConnection mDbConn = mConn[dbkey];
-                if (mDbConn.State != System.Data.ConnectionState.Open)
+                DbConnection conn = mConn[dbkey];
+                if (conn.State != System.Data.ConnectionState.Open)
                 {
-                    if (mDbConn.State != System.Data.ConnectionState.Closed)
+                    if (conn.State != System.Data.ConnectionState.Closed)
                     {
-                        mDbConn.Close();
+                        conn.Close();
                     }
-                    mDbConn.Open();
+                    conn.Open();
                 }
-                return mDbConn;
+                return conn;
             }
             return null;
         }
@@ -165,10 +165,10 @@ namespace Obmetra.FrameWork7.ORM
             }
             if (mConn.ContainsKey(dbkey))
             {
-                DbConnection mDbConn = mConn[dbkey];
-                if (mDbConn.State != System.Data.ConnectionState.Closed)
+                DbConnection conn = mConn[dbkey];
+                if (conn.State != System.Data.ConnectionState.Closed)
                 {
-                    mDbConn.Close();
+                    conn.Close();
                 }
             }
         }

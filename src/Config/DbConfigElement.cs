@@ -17,11 +17,11 @@ namespace Obmetra.FrameWork7.ORM.Config
         {
             get
             {
-                foreach (DbConfigElement roleSettingsConfig in this)
+                foreach (DbConfigElement element in this)
                 {
-                    if (roleSettingsConfig.Name.Equals(name))
+                    if (element.Name.Equals(name))
                     {
-                        return roleSettingsConfig;
+                        return element;
                     }
                 }
                 return null;

@@ -183,8 +183,8 @@ namespace Obmetra.FrameWork7.ORM.Linq
             // 错误参数处理
             IEnumerable<string> keyList = Arguments.Keys.Where(t => t == right);
             foreach (var key in keyList) {
-                string errMsg = System.Convert.ToString(Arguments[key]);
-                if (string.IsNullOrWhiteSpace(errMsg)) {
+                string argValue = System.Convert.ToString(Arguments[key]);
+                if (string.IsNullOrWhiteSpace(argValue)) {
                     throw new System.ApplicationException("查询解析器错误：空字符串不能作为like、notlike、in、 between等函数的参数");
                 }
             }
@@ -216,9 +216,9 @@ namespace Obmetra.FrameWork7.ORM.Linq
             if (mce.Method.Name == "Between")
             {
                 Visit(mce.Arguments[2]);
-                string start = _conditionParts.Pop();
+                string end = _conditionParts.Pop();
                 _conditionParts.Push(String.Format("{0} BETWEEN {1} AND {2}"
-                    , left, right, start
+                    , left, right, end
                 ));
             }
             return mce;
